@@ -1,0 +1,10 @@
+namespace Dratelin.Desktop.Host;
+
+/// <summary>Paths for bundled WPF UI assets and station-local data.</summary>
+/// <param name="CloudApiBaseUrl">Enrollment/sync API root.</param>
+public sealed record DesktopStationHostConfiguration(
+    string UiAssetsDirectory,
+    string StationDataDirectory,
+    bool BlockAllExternalNetworkRequests = false,
+    string? AllowedCloudOrigin = null,
+    string? CloudApiBaseUrl = null);

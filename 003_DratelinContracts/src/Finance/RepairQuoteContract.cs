@@ -1,0 +1,41 @@
+namespace Dratelin.Contracts.Finance;
+
+/// <summary>
+/// Quote header + money components + optional live tax + discount/approval + gross-under-tax + net.
+/// </summary>
+public sealed record RepairQuoteContract(
+    Guid Id,
+    Guid TenantId,
+    Guid BranchId,
+    Guid RepairOrderId,
+    int QuoteVersion,
+    Guid? SupersedesQuoteId,
+    bool IsCurrentActive,
+    string StatusCode,
+    string StatusLabelAr,
+    string CurrencyCode,
+    int MinorUnitScale,
+    long LaborAmountMinor,
+    long PartsSaleAmountMinor,
+    long? PartsCostSnapshotMinor,
+    long DiagnosticFeeAmountMinor,
+    string DiscountKindCode,
+    decimal DiscountInputValue,
+    long DiscountAmountMinor,
+    Guid? DiscountApprovedByUserId,
+    DateTimeOffset? DiscountApprovedAtUtc,
+    string DiscountApprovalReasonAr,
+    decimal OptionalTaxPercent,
+    long TaxAmountMinor,
+    long GrossServiceSubtotalMinor,
+    long NetTotalAmountMinor,
+    string CustomerDecisionCode,
+    string CustomerDecisionLabelAr,
+    string CustomerApprovalSource,
+    DateTimeOffset? CustomerDecidedAtUtc,
+    string RevisionReasonAr,
+    string NotesAr,
+    Guid CreatedByUserId,
+    DateTimeOffset CreatedAtUtc,
+    Guid? DocumentSnapshotId,
+    long Version);

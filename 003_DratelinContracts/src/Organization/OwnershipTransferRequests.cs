@@ -1,0 +1,17 @@
+namespace Dratelin.Contracts.Organization;
+
+/// <summary>
+/// V54 — owner picks a target manager and starts an ownership transfer.
+/// </summary>
+public sealed record InitiateOwnershipTransferRequest(
+    Guid OperationId,
+    Guid TargetMembershipId,
+    string ReasonAr);
+
+/// <summary>
+/// V54 — target manager accepts the transfer. ExpectedVersion is the version the
+/// pending state is expected to be at (OCC).
+/// </summary>
+public sealed record AcceptOwnershipTransferRequest(
+    Guid OperationId,
+    long ExpectedVersion);

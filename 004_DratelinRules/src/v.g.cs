@@ -1,0 +1,4 @@
+namespace Dratelin.Rules
+{
+    public sealed record TransferLineEvaluationResult(global::System.Guid VariantId, int DispatchedQuantity, int ReceivedQuantity, int DiscrepancyQuantity, bool HasDiscrepancy);
+}
