@@ -270,6 +270,26 @@ public sealed record CustomerFacingQuoteItem(
     long UnitPriceMinor);
 
 /// <summary>
+/// Customer-safe view of a repair order: no internal notes, costs or staff data.
+/// </summary>
+public sealed record RedactedCustomerTrackingData(
+    Guid OrderId,
+    string OrderNumber,
+    string CustomerName,
+    string DeviceSummary,
+    string IssueDescription,
+    string StatusArabic,
+    DateTime CreatedAtUtc,
+    DateTime? ExpectedDeliveryDateUtc,
+    string? PublicNotesAr,
+    string? WarrantyNotesAr,
+    IReadOnlyList<CustomerFacingQuoteItem> QuotationItems,
+    long QuoteSubtotalMinor,
+    long AdvancePaymentMinor,
+    long OutstandingBalanceMinor,
+    string Currency);
+
+/// <summary>
 /// Standardized decision validation result record.
 /// </summary>
 public readonly record struct QuotationDecisionResult(

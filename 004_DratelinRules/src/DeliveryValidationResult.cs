@@ -5,15 +5,15 @@ namespace Dratelin.Rules;
 /// held as long.
 /// </summary>
 public sealed record DeliveryValidationResult(
-    bool IsAllowed,
-    bool IsForbidden,
-    RepairCustodyStatus ResolvedExitCustody,
+    bool IsValid,
+    bool IsPermissionBlocker,
+    RepairCustodyStatus DerivedExitCustody,
     long BalanceDueMinor,
     long UnsettledCreditMinor,
-    bool DeliveredWithBalanceDueApproved,
-    bool DeliveredViaAlternativeProof,
-    bool ActivatesWarrantyIfConfigured,
-    bool PurgesStoredPasscode,
-    string ErrorCode,
-    string ErrorMessageAr
+    bool RequiresDueBalanceApproval,
+    bool RequiresAlternativeProof,
+    bool WillReleaseRepairedUnit,
+    bool RequiresAutomaticPasscodePurge,
+    string? ErrorCode = null,
+    string? ErrorMessageAr = null
 );

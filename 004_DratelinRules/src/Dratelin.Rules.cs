@@ -5,22 +5,6 @@ using System.Numerics;
 namespace Dratelin.Rules;
 
 /// <summary>
-/// System- and station-bound voucher number.
-///
-/// BranchNumber must be unique across the whole system.
-/// StationNumber must be unique within the branch.
-/// StationEpoch changes after a device/app reinstall or sequence-state loss.
-/// Any replacement epoch must be the next integer. It must never restart at 1.
-/// Sequence is the running number within the station/epoch.
-/// </summary>
-public readonly record struct ParsedStationVoucher(
-    int BranchNumber,
-    int StationNumber,
-    int StationEpoch,
-    long Sequence,
-    string CanonicalVoucherNumber);
-
-/// <summary>
 /// Immutable record; every allocation yields a new state and never mutates this one.
 /// </summary>
 public sealed record StationVoucherSequenceState(
@@ -95,23 +79,3 @@ public sealed record StationVoucherSequenceState(
             newRangeEnd,
             newRangeStart - 1);
 }
-
-/// <summary>
-/// Saudi VAT registration number validation result.
-/// </summary>
-public sealed record ZatcaVatValidationResult(
-    bool IsValid,
-    string NormalizedVatNumber,
-    string ValidationErrorAr);
-
-/// <summary>
-/// Saudi national address validation result.
-/// </summary>
-public sealed record ZatcaNationalAddressValidationResult(
-    bool IsValid,
-    string BuildingNumber,
-    string StreetName,
-    string DistrictName,
-    string CityName,
-    string PostalCode,
-    string ValidationErrorAr);

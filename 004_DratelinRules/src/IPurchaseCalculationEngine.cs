@@ -32,16 +32,16 @@ namespace Dratelin.Rules
     /// IsValid is false.
     /// </summary>
     public sealed record PurchaseCalculationOutcome(
-        bool IsValid,
-        string ErrorCode,
-        string ErrorMessageAr,
-        long LinesGrossMinor,
-        long LinesDiscountTotalMinor,
-        long LinesNetSubtotalMinor,
-        long HeaderDiscountMinor,
+        bool IsSuccessful,
+        string? ErrorCode,
+        string? ErrorMessageArabic,
+        long SubtotalMinor,
+        long LineDiscountsTotalMinor,
+        long NetLineItemsTotalMinor,
+        long HeaderDiscountEnteredMinor,
         long ShippingAndFeesMinor,
         decimal OptionalTaxPercent,
-        long OptionalTaxAmountMinor,
+        long TaxTotalMinor,
         long GrandTotalMinor,
         IReadOnlyList<PurchaseLineCalculationResult> Lines);
 }

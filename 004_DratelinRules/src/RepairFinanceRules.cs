@@ -517,6 +517,6 @@ public static class RepairFinanceRules
 // Immutable record containing the detailed validation outcome of a technical state transition
 public sealed record WorkTransitionValidationResult(
     bool IsAllowed,
-    string ErrorCode,
-    string ErrorMessageAr,
-    bool IsBackwardTransition);
+    string? ErrorCode = null,
+    string? ErrorMessageAr = null,
+    bool RequiresReasonAr = false);

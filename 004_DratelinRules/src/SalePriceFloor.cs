@@ -1,4 +1,3 @@
-using Dratelin.Domain;
 
 namespace Dratelin.Rules;
 

@@ -424,9 +424,9 @@ public static class SupplierPurchasingAndPayablesRules
                 plan.Add(new SupplierPaymentAllocationPlanItem(
                     alloc.PurchaseId,
                     row.PurchaseNumber,
-                    IsOpeningBalanceReduction: false,
-                    AppliedMinor: alloc.AmountMinor,
-                    RemainingAfterMinor: purchaseRemaining[alloc.PurchaseId]));
+                    IsOpeningBalanceAllocation: false,
+                    AllocatedAmountMinor: alloc.AmountMinor,
+                    RemainingOnTargetAfterMinor: purchaseRemaining[alloc.PurchaseId]));
             }
         }
 

@@ -35,16 +35,5 @@ public sealed record TrustedTimeObservation(
 public sealed record TrustedTimeEvaluationResult(
     TrustedTimeStatus Status,
     DateTimeOffset EffectiveUtcNow,
-    TrustedTimeState NextState,
-    string DiagnosticReasonAr);
-
-/// <summary>
-/// صورة السياسة الزمنية المطبقة للمحطة وموارد العمل.
-/// </summary>
-public sealed record StationLeasePolicySnapshot(
-    DateTimeOffset SubscriptionEndsAtUtc,
-    DateTimeOffset LastOnlineValidationUtc,
-    TimeSpan AllowedOfflineWindow,
-    DateTimeOffset StationGrantExpiresAtUtc,
-    DateTimeOffset WorkerGrantExpiresAtUtc,
-    DateTimeOffset? KnownRevocationAtUtc = null);
+    TrustedTimeState? NextState,
+    string? DiagnosticReasonAr = null);

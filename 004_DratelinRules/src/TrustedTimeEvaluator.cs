@@ -157,7 +157,7 @@ public static class TrustedTimeEvaluator
             return new TrustedTimeEvaluationResult(
                 TrustedTimeStatus.TamperedChainDetected,
                 currentState.LastObservedSystemUtc.ToUniversalTime(),
-                PersistedState: null,
+                NextState: null,
                 DiagnosticReasonAr: "تعذر التحقق من سلامة سجل التوقيت المحلي للمحطة؛ يلزم الاتصال بالخادم " +
                                    "لإعادة المعايرة قبل تسجيل عمليات جديدة.");
         }
@@ -180,7 +180,7 @@ public static class TrustedTimeEvaluator
                 return new TrustedTimeEvaluationResult(
                     TrustedTimeStatus.ClockRollbackDetected,
                     serverUtc,
-                    PersistedState: null,
+                    NextState: null,
                     DiagnosticReasonAr: "ساعة جهاز المحطة متأخرة عن التوقيت المعتمد للخادم؛ يرجى ضبط ساعة النظام للمتابعة.");
             }
 
@@ -209,7 +209,7 @@ public static class TrustedTimeEvaluator
             return new TrustedTimeEvaluationResult(
                 TrustedTimeStatus.ClockRollbackDetected,
                 previousObservedUtc,
-                PersistedState: null,
+                NextState: null,
                 DiagnosticReasonAr: "تم رصد تراجع في ساعة النظام مقارنة بآخر توقيت مسجل على المحطة؛ " +
                                    "تم إيقاف الكتابة مؤقتاً لحين التحقق عبر الإنترنت مع الاحتفاظ بالطابور المحلي كاملاً.");
         }
@@ -235,7 +235,7 @@ public static class TrustedTimeEvaluator
                 return new TrustedTimeEvaluationResult(
                     TrustedTimeStatus.ClockRollbackDetected,
                     monotonicDerivedUtc,
-                    PersistedState: null,
+                    NextState: null,
                     DiagnosticReasonAr: "تم رصد تعارض بين العداد الزمني للمحطة وساعة النظام؛ يلزم " +
                                        "الاتصال بالخادم للتحقق من التوقيت دون فقد أي عمليات محفوظة.");
             }

@@ -1,4 +1,4 @@
 namespace Dratelin.Rules
 {
-    public sealed record TransferLineEvaluationResult(global::System.Guid VariantId, int DispatchedQuantity, int ReceivedQuantity, int DiscrepancyQuantity, bool HasDiscrepancy);
+    public sealed record TransferLineEvaluationResult(global::System.Guid VariantId, int DispatchedQuantity, int ReceivedQuantity, int VarianceQuantity, bool AssertLowInventoryAlert);
 }

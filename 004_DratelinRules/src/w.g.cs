@@ -1,4 +1,4 @@
 namespace Dratelin.Rules
 {
-    public sealed record WarrantyEligibilityEvaluationResult(WarrantyClaimEligibility Eligibility, bool RequiresManagerApproval, WarrantyCostLiabilityAllocation DefaultLiability, string ReasonAr);
+    public sealed record WarrantyEligibilityEvaluationResult(WarrantyClaimEligibility Eligibility, bool RequiresManagerOverride, WarrantyCostLiabilityAllocation CostLiabilityAllocation, string Notes);
 }

@@ -200,12 +200,12 @@ public sealed class StationEnrollmentClient : IDisposable
 
         // الخطوة 2: تبادل كود الإقران عبر /enroll-pairing
         progress?.Report(new EnrollmentProgressStatus(2, 45, "جارٍ مصادقة كود الإقران وتسجيل هوية المحطة في السحابة..."));
-        // The pairing code is trimmed so pasted whitespace does not change it. MachineFingerprint
+        // The pairing code is trimmed so pasted whitespace does not change it. OsVersion
         // carries the OS version string and AppVersion is fixed.
         var enrollRequest = new EnrollByPairingCodeRequest(
             PairingCode: pairingCode.Trim(),
             MachineName: Environment.MachineName,
-            MachineFingerprint: Environment.OSVersion.ToString(),
+            OsVersion: Environment.OSVersion.ToString(),
             AppVersion: "1.0.0",
             StationName: stationName);
 

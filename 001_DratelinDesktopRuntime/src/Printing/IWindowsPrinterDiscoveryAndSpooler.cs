@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Dratelin.Contracts.Diagnostics;
 using Dratelin.Contracts.Operations;
 
 namespace Dratelin.Desktop.Runtime.Printing;

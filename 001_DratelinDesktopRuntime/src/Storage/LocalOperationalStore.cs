@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using Dratelin.Contracts.Manual;
-using Dratelin.Desktop.Runtime.Models;
 
 namespace Dratelin.Desktop.Runtime.Storage;
 

@@ -141,7 +141,7 @@ public sealed class DesktopWorkerSessionManager
             // The draft is cleared but no stored draft is loaded on plain sign-in.
             _activeDraftJson = null;
             _activeSession = new DesktopWorkerSessionContract(
-                IsAuthenticated: true,
+                IsLoggedIn: true,
                 UserId: worker.UserId,
                 DisplayName: worker.DisplayName,
                 Username: worker.Username,
@@ -228,7 +228,7 @@ public sealed class DesktopWorkerSessionManager
             // exposed under the new worker.
             _activeDraftJson = null;
             _activeSession = new DesktopWorkerSessionContract(
-                IsAuthenticated: true,
+                IsLoggedIn: true,
                 UserId: worker.UserId,
                 DisplayName: worker.DisplayName,
                 Username: worker.Username,
@@ -386,7 +386,7 @@ public sealed class DesktopWorkerSessionManager
         }
         if (_workspaceStore != null)
         {
-            var (_, count, _, _, _) = await _workspaceStore.GetCountsAndMetaAsync(ct).ConfigureAwait(false);
+            var (_, count, _, _) = await _workspaceStore.GetCountsAndMetaAsync(ct).ConfigureAwait(false);
             return count;
         }
         return 0;
