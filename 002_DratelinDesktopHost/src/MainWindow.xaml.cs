@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using Dratelin.Desktop.Host.Configuration;
 using Dratelin.Desktop.Host.Runtime;
 using Dratelin.Desktop.Runtime.Bridge;
 using Dratelin.Desktop.Runtime.Storage;
@@ -16,7 +15,7 @@ namespace Dratelin.Desktop.Host;
 public partial class MainWindow
 {
     private readonly DesktopStationHostConfiguration _config;
-    private readonly Dratelin.Desktop.Runtime.Storage.SqlCipherSpikeWorkspaceStore _store;
+    private readonly Dratelin.Desktop.Runtime.Storage.SqlCipherSpikeWorkspaceStore? _store;
     private readonly Dratelin.Desktop.Runtime.Storage.EncryptedLocalStationStore? _stationStore;
     private readonly Dratelin.Desktop.Runtime.Printing.SampleDocumentPrintEngine _printEngine;
     private readonly Dratelin.Desktop.Runtime.Enrollment.StationEnrollmentManager? _enrollmentManager;
@@ -73,12 +72,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Station overload: _store is left null here, yet InitializeStationSurfaceAsync passes _store!
-    /// to the bridge dispatcher.
+    /// Station overload: _store is left null here, and InitializeStationSurfaceAsync hands the
+    /// bridge dispatcher a null workspace store.
     /// </summary>
     public MainWindow(
         DesktopStationHostConfiguration config,
-        Dratelin.Desktop.Runtime.Storage.EncryptedLocalStationStore stationStore,
+        Dratelin.Desktop.Runtime.Storage.EncryptedLocalStationStore? stationStore,
         Dratelin.Desktop.Runtime.Printing.SampleDocumentPrintEngine printEngine,
         Dratelin.Desktop.Runtime.Enrollment.StationEnrollmentManager? enrollmentManager = null,
         Dratelin.Desktop.Runtime.Lease.StationLeaseManager? leaseManager = null,
@@ -322,7 +321,7 @@ public partial class MainWindow
         settings.IsWebMessageEnabled = true;
         settings.AreDefaultScriptDialogsEnabled = false;
         settings.AreDefaultContextMenusEnabled = false;
-        settings.AreDevToolsEnabled = false;
+        settings.AreDevToolsEnabled = _config.DevToolsEnabled;
         settings.IsStatusBarEnabled = false;
         // With the built-in error page turned off, a failed load is shown through
         // OnNavigationCompleted and the WPF fallback panel instead.
@@ -607,7 +606,7 @@ public partial class MainWindow
         }
 
         _bridgeDispatcher = new DesktopBridgeDispatcher(
-            _store!,
+            _store,
             _printEngine,
             officialLogoBytes,
             bundledUiVersion,

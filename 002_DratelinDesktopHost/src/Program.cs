@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using Dratelin.Desktop.Host.Lifecycle;
 using Dratelin.Desktop.Host.Security;
@@ -86,12 +87,11 @@ public static class Program
             string? lockedEnv = isDevelopment
                 ? Environment.GetEnvironmentVariable(sKeyDevFallbackEnvVar)
                 : null;
-            // Passing false for the embedded production key means the PEM always comes from the
-            // override or from local key material. Outside development or test builds the override
-            // is always null.
+            // The override is honoured only on development or test hosts; elsewhere the key
+            // material resolves the embedded production key. Outside development or test builds
+            // the override is always null.
             string resolvedPublicKeyPem = keyMaterial.LoadOrCreateLeaseSigningPublicKeyPem(
-                environmentOverridePem: lockedEnv,
-                useEmbeddedProductionKeyIfPresent: false);
+                configuredPublicKeyPem: lockedEnv);
 
             int cloudUrlIdx = Array.FindIndex(args, static a => string.Equals(a, "--cloud-url", StringComparison.OrdinalIgnoreCase));
             string? cloudFromArgs = cloudUrlIdx >= 0 && cloudUrlIdx + 1 < args.Length ? args[cloudUrlIdx + 1] : null;

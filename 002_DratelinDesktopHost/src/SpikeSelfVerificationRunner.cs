@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
@@ -52,25 +53,25 @@ internal static class SpikeSelfVerificationRunner
                 // exception message, so the JSON file is written on every path.
                 finalReport = new DesktopSpikeVerificationReportContract(
                     Succeeded: false,
-                    OperatingSystemDescription: RuntimeInformation.OSDescription,
-                    FrameworkDescription: RuntimeInformation.FrameworkDescription,
-                    BrowserVersion: WebView2RuntimeProbe.DetectEvergreenRuntime().BrowserVersion ?? "unavailable",
-                    JournalMode: string.Empty,
-                    DocumentOrigin: string.Empty,
+                    OperatingSystemVersion: RuntimeInformation.OSDescription,
+                    DotNetVersion: RuntimeInformation.FrameworkDescription,
+                    WebView2RuntimeVersion: WebView2RuntimeProbe.DetectEvergreenRuntime().BrowserVersion ?? "unavailable",
+                    SqlCipherJournalMode: string.Empty,
+                    LoadedDocumentOrigin: string.Empty,
                     DocumentLang: string.Empty,
                     DocumentDir: string.Empty,
                     WorkspaceMounted: false,
                     FontAwesomeLoaded: false,
                     SkipLinkPresent: false,
-                    NormalizedBarcode: string.Empty,
+                    NormalizedArabicBarcodeSample: string.Empty,
                     SavedVoucherNumber: string.Empty,
                     PendingQueueCountAfterReopen: 0,
-                    ReceiptDocumentBytes80mmPos: 0,
-                    ReceiptDocumentBytes80mmA4: 0,
-                    ReceiptDocumentBytesCompactPrint: 0,
-                    ReceiptDocumentBytesPhoneSheet: 0,
+                    SamplePdfA4Bytes: 0,
+                    SamplePdfA5Bytes: 0,
+                    SampleEscPos58Bytes: 0,
+                    SampleEscPos80Bytes: 0,
                     UntrustedBridgeRejected: false,
-                    ErrorMessage: ex.Message);
+                    FailureDetail: ex.Message);
             }
             finally
             {
@@ -145,7 +146,7 @@ internal static class SpikeSelfVerificationRunner
         try
         {
             var window1 = new MainWindow(
-                new DesktopStationHostConfiguration(uiAssetsDir, stationDataDir, AllowNavigationDevTools: true),
+                new DesktopStationHostConfiguration(uiAssetsDir, stationDataDir, DevToolsEnabled: true),
                 store1,
                 printEngine)
             {
@@ -214,7 +215,7 @@ internal static class SpikeSelfVerificationRunner
         try
         {
             var window2 = new MainWindow(
-                new DesktopStationHostConfiguration(uiAssetsDir, stationDataDir, AllowNavigationDevTools: true),
+                new DesktopStationHostConfiguration(uiAssetsDir, stationDataDir, DevToolsEnabled: true),
                 store1,
                 printEngine)
             {
@@ -252,11 +253,11 @@ internal static class SpikeSelfVerificationRunner
                     shell.CurrencyCode,
                     shell.MinorUnitScale,
                     "Africa/Cairo",
-                    BrandThermalMarkBytes: thermalMarkBytes);
-                var docPos = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.ThermalPos80mm).RawBytes.Length;
-                var doc4a = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.ThermalA4Continuous80mm).RawBytes.Length;
-                var docCompact = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.ReceiptDocumentInCompactPrintTab).RawBytes.Length;
-                var docPhone = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.PhoneSheet40x40mmEscPos).RawBytes.Length;
+                    ThermalMarkWebpBytes: thermalMarkBytes);
+                var docPos = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal80mm).RawBytes.Length;
+                var doc4a = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A4).RawBytes.Length;
+                var docCompact = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A5).RawBytes.Length;
+                var docPhone = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal58mm).RawBytes.Length;
 
                 // Byte thresholds only confirm each profile produced a non-trivial document: over
                 // 500 bytes for the two 80 mm profiles, over 200 for compact and phone sheet.
@@ -272,25 +273,25 @@ internal static class SpikeSelfVerificationRunner
 
                 return new DesktopSpikeVerificationReportContract(
                     Succeeded: succeeded,
-                    OperatingSystemDescription: RuntimeInformation.OSDescription,
-                    FrameworkDescription: RuntimeInformation.FrameworkDescription,
-                    BrowserVersion: probe.BrowserVersion ?? string.Empty,
-                    JournalMode: journalMode,
-                    DocumentOrigin: docOrigin,
+                    OperatingSystemVersion: RuntimeInformation.OSDescription,
+                    DotNetVersion: RuntimeInformation.FrameworkDescription,
+                    WebView2RuntimeVersion: probe.BrowserVersion ?? string.Empty,
+                    SqlCipherJournalMode: journalMode,
+                    LoadedDocumentOrigin: docOrigin,
                     DocumentLang: docLang,
                     DocumentDir: docDir,
                     WorkspaceMounted: workspaceMounted,
                     FontAwesomeLoaded: fontAwesomeLoaded,
                     SkipLinkPresent: skipLinkPresent,
-                    NormalizedBarcode: normalizedBarcode,
+                    NormalizedArabicBarcodeSample: normalizedBarcode,
                     SavedVoucherNumber: savedVoucherNumber,
                     PendingQueueCountAfterReopen: pendingAfterReopen,
-                    ReceiptDocumentBytes80mmPos: docPos,
-                    ReceiptDocumentBytes80mmA4: doc4a,
-                    ReceiptDocumentBytesCompactPrint: docCompact,
-                    ReceiptDocumentBytesPhoneSheet: EscPosPosBytes(docPhone),
+                    SamplePdfA4Bytes: doc4a,
+                    SamplePdfA5Bytes: docCompact,
+                    SampleEscPos58Bytes: EscPosPosBytes(docPhone),
+                    SampleEscPos80Bytes: docPos,
                     UntrustedBridgeRejected: untrustedBridgeRejected,
-                    ErrorMessage: succeeded ? null : "One or more spike verification assertions did not match expected criteria.");
+                    FailureDetail: succeeded ? null : "One or more spike verification assertions did not match expected criteria.");
             }
             finally
             {
