@@ -7,6 +7,65 @@ public static class MonochromePngBuilder
 {
     static readonly byte[] PngSignature = [137, 80, 78, 71, 13, 10, 26, 10];
 
+    /// <summary>
+    /// Writes an 8-bit grayscale PNG in which a true (dark) cell is 0 and a false cell 255, each
+    /// cell drawn as <paramref name="scaleX"/> by <paramref name="scaleY"/> pixels. The grid is
+    /// indexed [row, column], as the QR matrix and the ESC/POS grids are. Only pure black and white
+    /// are written, so any later threshold reads the modules back exactly, with no anti-aliased
+    /// edge pixels.
+    /// </summary>
+    public static byte[] EncodeBooleanGridToGrayPng(bool[,] grid, int scaleX, int scaleY)
+    {
+        ArgumentNullException.ThrowIfNull(grid);
+        ArgumentOutOfRangeException.ThrowIfLessThan(scaleX, 1);
+        ArgumentOutOfRangeException.ThrowIfLessThan(scaleY, 1);
+
+        int rows = grid.GetLength(0);
+        int columns = grid.GetLength(1);
+        if (rows == 0 || columns == 0) throw new ArgumentException("A PNG needs at least one row and one column.", nameof(grid));
+
+        long width64 = (long)columns * scaleX;
+        long height64 = (long)rows * scaleY;
+        // One filter byte per scanline plus one byte per pixel must fit one array.
+        if ((width64 + 1) * height64 > Array.MaxLength) throw new ArgumentOutOfRangeException(nameof(grid), $"Scaled PNG raster too large ({width64}x{height64}).");
+        int width = (int)width64;
+        int height = (int)height64;
+
+        using var output = new MemoryStream();
+        output.Write(PngSignature);
+
+        // IHDR: width, height, bit depth 8, colour type 0 (grayscale), deflate, adaptive filtering, no interlace.
+        Span<byte> header = stackalloc byte[13];
+        BinaryPrimitives.WriteUInt32BigEndian(header[..4], (uint)width);
+        BinaryPrimitives.WriteUInt32BigEndian(header.Slice(4, 4), (uint)height);
+        header[8] = 8;
+        WritePngChunk(output, "IHDR"u8, header);
+
+        using var compressed = new MemoryStream();
+        using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, leaveOpen: true))
+        {
+            // Filter type 0 (None) leads every scanline; the long runs of 0 and 255 deflate well
+            // without a predictor.
+            byte[] scanline = new byte[width + 1];
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < columns; col++)
+                {
+                    scanline.AsSpan(1 + col * scaleX, scaleX).Fill(grid[row, col] ? (byte)0 : (byte)255);
+                }
+
+                for (int repeat = 0; repeat < scaleY; repeat++)
+                {
+                    zlib.Write(scanline);
+                }
+            }
+        }
+
+        WritePngChunk(output, "IDAT"u8, compressed.GetBuffer().AsSpan(0, (int)compressed.Length));
+        WritePngChunk(output, "IEND"u8, ReadOnlySpan<byte>.Empty);
+        return output.ToArray();
+    }
+
     static void WritePngChunk(Stream output, ReadOnlySpan<byte> chunkType, ReadOnlySpan<byte> data)
     {
         Span<byte> lenBuffer = stackalloc byte[4];
