@@ -3,7 +3,7 @@ using System.IO.Compression;
 
 namespace Dratelin.Rules;
 
-public static partial class MonochromePngBuilder
+public static class MonochromePngBuilder
 {
     static readonly byte[] PngSignature = [137, 80, 78, 71, 13, 10, 26, 10];
 
