@@ -170,10 +170,10 @@ public sealed class SampleDocumentPrintEngine
         var artifactMetadata = new DesktopSamplePrintResultContract(
             OrderId: input.Order.OrderId,
             OrderNumber: input.Order.OrderNumber,
-            FormatName: formatName,
-            MimeType: "application/pdf",
-            SizeBytes: pdfBytes.Length,
-            Sha256: sha256,
+            Format: formatName,
+            ContentType: "application/pdf",
+            ByteLength: pdfBytes.Length,
+            Sha256Hex: sha256,
             GeneratedAtUtc: DateTimeOffset.UtcNow
         );
 
@@ -264,10 +264,10 @@ public sealed class SampleDocumentPrintEngine
         var artifactMetadata = new DesktopSamplePrintResultContract(
             OrderId: input.Order.OrderId,
             OrderNumber: input.Order.OrderNumber,
-            FormatName: formatName,
-            MimeType: "application/octet-stream",
-            SizeBytes: escPosBytes.Length,
-            Sha256: sha256,
+            Format: formatName,
+            ContentType: "application/octet-stream",
+            ByteLength: escPosBytes.Length,
+            Sha256Hex: sha256,
             GeneratedAtUtc: DateTimeOffset.UtcNow
         );
 
@@ -296,10 +296,10 @@ public sealed class SampleDocumentPrintEngine
         var artifactMetadata = new DesktopSamplePrintResultContract(
             OrderId: input.Order.OrderId,
             OrderNumber: input.Order.OrderNumber,
-            FormatName: "BarcodeLabel203Dpi",
-            MimeType: "application/octet-stream",
-            SizeBytes: labelBytes.Length,
-            Sha256: sha256,
+            Format: "BarcodeLabel203Dpi",
+            ContentType: "application/octet-stream",
+            ByteLength: labelBytes.Length,
+            Sha256Hex: sha256,
             GeneratedAtUtc: DateTimeOffset.UtcNow
         );
 
@@ -435,20 +435,20 @@ public sealed class SampleDocumentPrintEngine
 
         DesktopQualifiedSnapshotPrintResultContract contract = new(
             RequestedProfile: effectiveProfile,
-            ResolvedProfile: resolvedProfile,
-            WarningRaised: warningRaised,
-            CompatibilityWarningAr: warningAr,
-            ArtifactFormat: formatTag,
-            MimeType: mimeType,
-            ArtifactBase64: Convert.ToBase64String(bytes),
-            ArtifactByteLength: bytes.Length,
-            TransportAccepted: transportSucceeded,
-            TransportAckTag: ackTag,
-            TransportFailureReasonAr: failureReason,
+            EffectiveProfile: resolvedProfile,
+            FallbackApplied: warningRaised,
+            FallbackReasonAr: warningAr,
+            OutputFormat: formatTag,
+            ContentType: mimeType,
+            PayloadBase64: Convert.ToBase64String(bytes),
+            ByteLength: bytes.Length,
+            PrintedSuccessfully: transportSucceeded,
+            DeliveryStatusCode: ackTag,
+            FaultMessageAr: failureReason,
             HasPendingLocalWarning: hasPendingLocalWarning,
             PendingLocalWarningAr: pendingLocalWarningAr,
-            TransmittedBarcodePayload: effectiveBarcodePayload,
-            GeneratedAtUtc: DateTimeOffset.UtcNow);
+            DecodedBarcodeToken: effectiveBarcodePayload,
+            ExecutedAtUtc: DateTimeOffset.UtcNow);
 
         return (contract, bytes);
     }
