@@ -5,7 +5,7 @@ namespace Dratelin.Desktop.Runtime.Storage;
 public sealed record LocalSyncReceiptContract(
 	Guid OperationId,
 	string Status,
-	string ResultRef,
+	string? ResultRef,
 	string ResponseSnapshotJson,
 	string MessageAr,
 	Guid? ConflictId,
