@@ -77,6 +77,17 @@ public sealed class SecurityAndCodesTests
     /// vector was also checked against; the engine exposes no secret or associated data, so the vector
     /// itself cannot be fed through its public calls.
     /// </summary>
+    [Fact]
+    public void Argon2idDriverMatchesTheRfc9106TestVector()
+    {
+        var tag = new byte[32];
+        Argon2idCryptoEngine.DeriveKey(
+            Enumerable.Repeat((byte)1, 32).ToArray(), Enumerable.Repeat((byte)2, 16).ToArray(),
+            Enumerable.Repeat((byte)3, 8).ToArray(), Enumerable.Repeat((byte)4, 12).ToArray(),
+            memoryKiB: 32, iterations: 3, parallelism: 4, tag);
+        Assert.Equal("0d640df58d78766c08c037a34a8b53c9d01ef0452d75b65eb52520e96b01e659", Convert.ToHexStringLower(tag));
+    }
+
     [Theory]
     [InlineData("Dratelin#2026", "v2$argon2id$m=64,t=2,p=2$AQIDBAUGBwgJCgsMDQ4PEA==$1cDIQJ/Y1kj8KTuqVSByPIK4IeB26EdStJOqdyl43ss=", true, true)]
     [InlineData("كلمة-سر-المحطة", "v2$argon2id$m=65536,t=3,p=2$paWlpaWlpaWlpaWlpaWlpQ==$SxE/0P3lx8LCAw9TnmeNu5c3PatLNj6EseRS0ALSeA4=", true, false)]
