@@ -16,7 +16,7 @@ public sealed partial class DesktopBridgeDispatcher
     /// service may be null, so every source falls back to a fixed default and the snapshot is still
     /// returned.
     /// </summary>
-    private async Task<object?> BuildShellSnapshotAsync(Guid? requestedBranchId, CancellationToken ct)
+    private async Task<object?> BuildStationShellStatePayloadAsync(Guid? requestedBranchId, CancellationToken ct)
     {
         var activeLease = _leaseManager?.ActiveLease;
         var activeSession = _sessionManager?.ActiveSession;
@@ -88,7 +88,7 @@ public sealed partial class DesktopBridgeDispatcher
 
         // The order and queue lists are capped at 25 and 50 rows to keep the start-up payload
         // bounded.
-        var localOrders = _stationStore == null ? Array.Empty<WorkspaceOrderRowContract>() : await _stationStore.ListLocalRepairOrdersAsync(search: null, limit: 25, ct: ct).ConfigureAwait(false);
+        var localOrders = _stationStore == null ? Array.Empty<WorkspaceOrderRowContract>() : await _stationStore.ListLocalRepairOrdersAsync(query: null, limit: 25, ct: ct).ConfigureAwait(false);
         var queuedOperations = _stationStore == null ? Array.Empty<LocalStationQueueRow>() : await _stationStore.ListQueuedOperationsAsync(branchId, 50, ct).ConfigureAwait(false);
 
         return new

@@ -15,7 +15,7 @@ public sealed partial class DesktopBridgeDispatcher
     /// serialize; unknown names fall through to the workspace and hybrid dispatcher in the default
     /// branch.
     /// </summary>
-    public async Task<object?> DispatchAsync(string messageName, JsonElement payload, CancellationToken ct)
+    private async Task<object?> DispatchFieldOperationsAsync(string messageName, JsonElement payload, CancellationToken ct)
     {
         // Time falls back from the trusted clock, to the last recorded time, to the raw system
         // clock. With no tracker configured every financial check runs on DateTimeOffset.UtcNow.

@@ -17,7 +17,7 @@ namespace Dratelin.Desktop.Runtime.Bridge;
 /// </summary>
 public sealed partial class DesktopBridgeDispatcher
 {
-    private async Task<object?> DispatchLocalMessageAsync(string messageName, JsonElement payload, CancellationToken ct)
+    private async Task<object?> DispatchPrinterAndEnrollmentOperationsAsync(string messageName, JsonElement payload, CancellationToken ct)
     {
         if (!_printerMappingLoaded && _stationStore is not null)
         {
@@ -154,14 +154,14 @@ public sealed partial class DesktopBridgeDispatcher
 
                     var printableInput = new SampleReceiptDocumentInput(
                         sampleOrder,
-                        StoreName: "مركز الواحة السحابي",
+                        CenterName: "مركز الواحة السحابي",
                         BranchName: "الفرع المعتمد",
                         CurrencyCode: "EGP",
-                        CurrencyDecimals: 2,
-                        TimezoneId: "Africa/Cairo",
+                        MinorUnitScale: 2,
+                        DisplayTimeZoneId: "Africa/Cairo",
                         ThermalMarkWebpBytes: _thermalMarkWebpBytes);
 
-                    var artifact = _printEngine.RenderCommittedOrder(printableInput, SamplePrintProfile.BaseA4);
+                    var artifact = _printEngine.RenderCommittedOrder(printableInput, SamplePrintProfile.A4);
                     var outcome = _labelAndA4Service.PrintA4PdfDocument(printerName, artifact.RawBytes, "A4 Test Page");
 
                     return new { success = outcome.Succeeded, message = outcome.Succeeded ? "تم إرسال مستند الاختبار المكتبي (A4) إلى الطابعة بنجاح." : outcome.ErrorMessageAr };
@@ -195,7 +195,7 @@ public sealed partial class DesktopBridgeDispatcher
                     : null;
 
                 var escInput = new EscPosReceiptInput(
-                    StoreName: "مركز الواحة السحابي",
+                    CenterName: "مركز الواحة السحابي",
                     BranchName: "الفرع التجريبي",
                     DocumentNumber: "TEST-0001",
                     DocumentKindAr: "إيصال اختبار",
@@ -204,12 +204,12 @@ public sealed partial class DesktopBridgeDispatcher
                     Items: new[] { new EscPosReceiptLineItem("اختبار طباعة حرارية 80 مم", 1m, 15000, 15000) },
                     TotalAmountMinor: 15000,
                     CurrencyCode: "EGP",
-                    CurrencyDecimals: 2,
-                    IssuedAt: null,
+                    MinorUnitScale: 2,
+                    IssuedAtUtc: null,
                     VerificationCode: "TEST-VERIFY-1234",
                     IsReprint: false,
                     ReprintCount: 0,
-                    ThermalMarkWebpBytes: null,
+                    LogoBytes: null,
                     CloudBaseUrl: cloudBaseUrl);
 
                 var escBytes = EscPosArabicRasterRenderer.RenderReceiptToEscPos(escInput, _printerMapping.PaperWidthMm);
@@ -303,7 +303,7 @@ public sealed partial class DesktopBridgeDispatcher
                     : null;
 
                 var escInput = new EscPosReceiptInput(
-                    StoreName: "مركز الواحة السحابي",
+                    CenterName: "مركز الواحة السحابي",
                     BranchName: "الفرع المعتمد",
                     DocumentNumber: documentNumber,
                     DocumentKindAr: documentKindAr,
@@ -312,12 +312,12 @@ public sealed partial class DesktopBridgeDispatcher
                     Items: items,
                     TotalAmountMinor: totalAmountMinor,
                     CurrencyCode: "EGP",
-                    CurrencyDecimals: 2,
-                    IssuedAt: null,
+                    MinorUnitScale: 2,
+                    IssuedAtUtc: null,
                     VerificationCode: verificationCode,
                     IsReprint: isReprint,
                     ReprintCount: reprintCount,
-                    ThermalMarkWebpBytes: null,
+                    LogoBytes: null,
                     CloudBaseUrl: cloudBaseUrl);
 
                 var escBytes = EscPosArabicRasterRenderer.RenderReceiptToEscPos(escInput, _printerMapping.PaperWidthMm);

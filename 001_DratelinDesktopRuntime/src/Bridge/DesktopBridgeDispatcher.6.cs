@@ -13,7 +13,7 @@ namespace Dratelin.Desktop.Runtime.Bridge;
 
 public sealed partial class DesktopBridgeDispatcher
 {
-    public async Task<object> DispatchAsync(
+    private async Task<object> DispatchWorkspaceAndHybridOperationsAsync(
         string messageName,
         JsonElement payload,
         CancellationToken ct)
@@ -80,17 +80,17 @@ public sealed partial class DesktopBridgeDispatcher
                 StationId: activeLease?.StationId ?? Guid.Empty,
                 BranchId: activeLease?.BranchId ?? Guid.Empty,
                 StationEpoch: activeLease?.StationEpoch ?? "S1E1",
-                Status: status.ToString(),
-                StatusReasonAr: LeaseAndQuotaRules.GetLocalizedLockReason(status) ?? "التفويض نشط ومتاح للكتابة",
+                OperationalStatus: status.ToString(),
+                OperationalStatusAr: LeaseAndQuotaRules.GetLocalizedLockReason(status) ?? "التفويض نشط ومتاح للكتابة",
                 IsTimeTrusted: _timeTracker?.IsTimeTrusted ?? true,
-                LastTrustedUtcNow: writingCutoffUtc,
+                WritingCutoffUtc: writingCutoffUtc,
                 ReadCutoffUtc: readCutoffUtc,
-                ExpiresAtUtc: expiresAtUtc,
-                GracePeriodRemainingMinutes: gracePeriodRemainingMinutes,
-                PerOrderQuotaMinor: activeLease?.MaxCashPerOrderMinor ?? 0,
-                TotalQuotaMinor: activeLease?.MaxCashWindowMinor ?? 0,
-                UsedQuotaMinor: activeLease?.ConsumedCashWindowMinor ?? 0,
-                RemainingQuotaMinor: Math.Max(0, (activeLease?.MaxCashWindowMinor ?? 0) - (activeLease?.ConsumedCashWindowMinor ?? 0)),
+                SubscriptionEndsAtUtc: expiresAtUtc,
+                RemainingOfflineMinutes: gracePeriodRemainingMinutes,
+                MaxCashPerOrderMinor: activeLease?.MaxCashPerOrderMinor ?? 0,
+                MaxCashWindowMinor: activeLease?.MaxCashWindowMinor ?? 0,
+                ConsumedCashWindowMinor: activeLease?.ConsumedCashWindowMinor ?? 0,
+                RemainingCashWindowMinor: Math.Max(0, (activeLease?.MaxCashWindowMinor ?? 0) - (activeLease?.ConsumedCashWindowMinor ?? 0)),
                 AllowedActions: activeLease?.AllowedActions ?? Array.Empty<string>()
             );
         }
@@ -447,18 +447,18 @@ public sealed partial class DesktopBridgeDispatcher
                     syncOpId,
                     targetId,
                     actionType,
-                    ownerVersionChecks: 1,
-                    branchOwnerTokenMode: activeLease?.LeaseId.ToString() ?? Guid.Empty.ToString(),
-                    leasePolicyVersion: activeLease?.PolicyVersion ?? 1,
-                    queuedAtUtc: now,
+                    baseVersion: 1,
+                    leaseId: activeLease?.LeaseId.ToString() ?? Guid.Empty.ToString(),
+                    policyVersion: activeLease?.PolicyVersion ?? 1,
+                    occurredAtUtc: now,
                     tenantId: activeLease?.TenantId ?? Guid.Empty,
                     branchId: activeLease?.BranchId ?? Guid.Empty,
                     stationId: activeLease?.StationId ?? Guid.Empty,
-                    userId: activeWorker?.UserId ?? activeLease?.StationId ?? Guid.Empty,
-                    affectedEntities: "[]",
-                    duplicateSummary: payload.ValueKind == JsonValueKind.Undefined ? "{}" : payload.GetRawText(),
-                    receiptNumber: "UPD-" + syncOpId.ToString("N").Substring(0, 6).ToUpperInvariant(),
-                    messageAr: "تحديث حالة أمر صيانة محلياً بانتظار المزامنة",
+                    workerId: activeWorker?.UserId ?? activeLease?.StationId ?? Guid.Empty,
+                    dependenciesJson: "[]",
+                    payloadJson: payload.ValueKind == JsonValueKind.Undefined ? "{}" : payload.GetRawText(),
+                    voucherNumber: "UPD-" + syncOpId.ToString("N").Substring(0, 6).ToUpperInvariant(),
+                    summaryAr: "تحديث حالة أمر صيانة محلياً بانتظار المزامنة",
                     ct: ct).ConfigureAwait(false);
                 return new { status = "saved-locally", receiptId = syncOpId.ToString("D"), message = "تم حفظ تحديث حالة أمر الصيانة محلياً وإدراجه في طابور المزامنة." };
             }
@@ -533,18 +533,18 @@ public sealed partial class DesktopBridgeDispatcher
                     syncOpId,
                     attachmentId,
                     "ATTACHMENT_STAGE",
-                    ownerVersionChecks: 1,
-                    branchOwnerTokenMode: activeLease.LeaseId.ToString(),
-                    leasePolicyVersion: activeLease.PolicyVersion,
-                    queuedAtUtc: now,
+                    baseVersion: 1,
+                    leaseId: activeLease.LeaseId.ToString(),
+                    policyVersion: activeLease.PolicyVersion,
+                    occurredAtUtc: now,
                     tenantId: activeLease.TenantId,
                     branchId: activeLease.BranchId,
                     stationId: activeLease.StationId,
-                    userId: actorUserId,
-                    affectedEntities: JsonSerializer.Serialize(new[] { clientRequestId }),
-                    duplicateSummary: JsonSerializer.Serialize(new { attachmentId, clientRequestId, originalFileName, sha256 = stagingResult.PlaintextSha256Hex }),
-                    receiptNumber: $"ATT-{attachmentId:N}".Substring(0, 12),
-                    messageAr: "رفع مرفق صورة معالج محلياً",
+                    workerId: actorUserId,
+                    dependenciesJson: JsonSerializer.Serialize(new[] { clientRequestId }),
+                    payloadJson: JsonSerializer.Serialize(new { attachmentId, clientRequestId, originalFileName, sha256 = stagingResult.PlaintextSha256Hex }),
+                    voucherNumber: $"ATT-{attachmentId:N}".Substring(0, 12),
+                    summaryAr: "رفع مرفق صورة معالج محلياً",
                     ct: ct).ConfigureAwait(false);
             }
 
@@ -575,17 +575,17 @@ public sealed partial class DesktopBridgeDispatcher
                     .Where(r => r.ConflictId.HasValue || string.Equals(r.Status, "NeedsReview", StringComparison.OrdinalIgnoreCase))
                     .Select(r => new
                     {
-                        id = r.ConflictId?.ToString("D") ?? r.ReceiptId.ToString("D"),
-                        type = r.ConflictType ?? r.Code,
-                        severity = string.Equals(r.Tone, "error", StringComparison.OrdinalIgnoreCase)
+                        id = r.ConflictId?.ToString("D") ?? r.OperationId.ToString("D"),
+                        type = r.Status,
+                        severity = string.Equals(r.Status, "Rejected", StringComparison.OrdinalIgnoreCase)
                             ? "critical"
-                            : string.Equals(r.Tone, "warn", StringComparison.OrdinalIgnoreCase)
+                            : string.Equals(r.Status, "NeedsReview", StringComparison.OrdinalIgnoreCase)
                                 ? "warning"
                                 : "info",
-                        localValue = r.ConflictId.HasValue ? "العملية المحلية (محفوظة على المحطة)" : (r.RelatedEntityCode ?? "—"),
+                        localValue = r.ConflictId.HasValue ? "العملية المحلية (محفوظة على المحطة)" : (r.ResultRef ?? "—"),
                         remoteValue = r.ConflictId.HasValue ? "وثيقة السحابة الرسمية" : (string.Equals(r.Status, "Accepted", StringComparison.OrdinalIgnoreCase) ? "مؤكدة ومعتمدة" : "بانتظار التأكيد"),
-                        messageAr = string.Join(" — ", new[] { r.TitleAr, r.MessageAr }.Where(v => !string.IsNullOrWhiteSpace(v))),
-                        reportedAtUtc = r.CreatedAtUtc.ToString("O")
+                        messageAr = string.Join(" — ", new[] { r.MessageAr }.Where(v => !string.IsNullOrWhiteSpace(v))),
+                        reportedAtUtc = r.AcknowledgedAtUtc.ToString("O")
                     })
                     .ToArray();
                 return conflicts;
@@ -612,7 +612,7 @@ public sealed partial class DesktopBridgeDispatcher
             {
                 var batch = await _syncCoordinator.TriggerSyncNowAsync(ct).ConfigureAwait(false);
                 // A null batch is reported the same as nothing processed.
-                var processed = batch?.TotalProcessed ?? 0;
+                var processed = batch?.TotalOperations ?? 0;
                 return new
                 {
                     status = "committed",

@@ -2,12 +2,17 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Dratelin.Contracts;
+#if DESKTOP_BRIDGE_ROUTE_TABLE_PROTOCOL
 using Dratelin.Desktop.Runtime.Platform;
+#endif
 using Dratelin.Desktop.Runtime.Storage;
+#if DESKTOP_BRIDGE_ROUTE_TABLE_PROTOCOL
 using Dratelin.Desktop.Runtime.Support;
+#endif
 
 namespace Dratelin.Desktop.Runtime.Bridge;
 
+#if DESKTOP_BRIDGE_ROUTE_TABLE_PROTOCOL
 /// <summary>
 /// Routes exact allow-listed route keys (never guessed paths).
 /// </summary>
@@ -273,6 +278,7 @@ public sealed class DesktopBridgeDispatcher
         return null;
     }
 }
+#endif
 
 /// <summary>
 /// ResponseJson is always filled, for both success and rejection.

@@ -232,11 +232,11 @@ public static class DesktopPosBridgeEvaluator
                 unitMinor,
                 cartPart,
                 SerialNumber: l.Serial,
-                EffectiveUnitPriceMinor: l.EffectiveUnitMinor,
+                UnitListPriceMinor: l.EffectiveUnitMinor,
                 LineDiscountMinor: l.LineDiscMinor,
-                CartDiscountShareMinor: lineCart,
-                FloorUnitPriceMinor: floorEval.EffectiveFloorMinor,
-                RequiresPriceFloorOverride: requiresOverride));
+                ProratedCartDiscountMinor: lineCart,
+                EffectivePriceFloorMinor: floorEval.EffectiveFloorMinor,
+                IsBelowPriceFloor: requiresOverride));
         }
 
         // The fingerprint covers only the totals and the override flag, so two carts with the same

@@ -543,6 +543,41 @@ public sealed class StationSnapshotStore : IDisposable
         }
     }
 
+    /// <summary>
+    /// The device models of the applied snapshot, ordered by category, brand and model.
+    /// </summary>
+    public async Task<IReadOnlyList<SnapshotDeviceModelDto>> ListCatalogDevicesAsync(CancellationToken cancellationToken = default)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            SqliteConnection conn = EnsureOpenConnection();
+            using SqliteCommand cmd = conn.CreateCommand();
+            cmd.CommandText = """
+    SELECT model_id, brand_name, model_name, category_name
+    FROM local_catalog_devices
+    ORDER BY category_name, brand_name, model_name;
+""";
+
+            await using SqliteDataReader reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            List<SnapshotDeviceModelDto> devices = [];
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                devices.Add(new SnapshotDeviceModelDto(
+                    Guid.Parse(reader.GetString(0)),
+                    reader.GetString(1),
+                    reader.GetString(2),
+                    reader.GetString(3)));
+            }
+
+            return devices;
+        }
+        finally
+        {
+            _ = _gate.Release();
+        }
+    }
+
     public void Dispose()
     {
         // Repeat calls return at once. The first call waits on the gate, so an operation already
