@@ -314,7 +314,7 @@ public partial class MainWindow
     /// Host objects stay off and web messages stay on, so the page reaches native code only through
     /// the JSON bridge in OnWebMessageReceivedAsync.
     /// </summary>
-    private static void ApplyWebViewSecurityPolicy(CoreWebView2 core)
+    private void ApplyWebViewSecurityPolicy(CoreWebView2 core)
     {
         var settings = core.Settings;
         settings.AreHostObjectsAllowed = false;
