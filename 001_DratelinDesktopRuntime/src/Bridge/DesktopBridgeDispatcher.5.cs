@@ -189,7 +189,9 @@ public sealed partial class DesktopBridgeDispatcher
 
                 WorkspaceOrderRowContract? order = _store != null
                     ? await _store.GetCommittedOrderSnapshotAsync(orderId.Value, ct).ConfigureAwait(false)
-                    : null;
+                    : _stationStore != null
+                        ? (await _stationStore.ListLocalRepairOrdersAsync(null, 100, ct).ConfigureAwait(false)).FirstOrDefault(o => o.OrderId == orderId.Value)
+                        : null;
                 if (order is null)
                 {
                     return new
