@@ -233,6 +233,7 @@ public sealed class BridgeJobTests
         var identity = station.EnrollmentManager.LoadEnrollment()!;
         Assert.Equal((identity.StationId, "RYD-ST01"), (enrolled.GetProperty("stationId").GetGuid(), enrolled.GetProperty("stationCode").GetString()));
         Assert.Equal("فرع الرياض", (await station.StationStore.LoadBranchProfileAsync())!.DisplayName);
+        Assert.True((await station.AskAsync("station.sessionStatus")).GetProperty("isReadyForOffline").GetBoolean());
 
         Assert.True(await station.Leases.ApplyLeaseAsync(station.SignLease(identity.StationId, identity.TenantId, identity.BranchId), default));
         await station.LoginAsync();

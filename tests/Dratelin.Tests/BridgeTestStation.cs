@@ -64,7 +64,7 @@ internal sealed class BridgeTestStation : IDisposable
             : new DesktopBridgeDispatcher(
                 null, new SampleDocumentPrintEngine("Segoe UI"), null, "1.0.0", null,
                 EnrollmentManager, SnapshotStore, SessionManager, Leases, Time, Operations,
-                AttachmentStore, StationStore, unenrolled ? new StationEnrollmentClient(EnrollmentManager, StationStore, Http) : null,
+                AttachmentStore, StationStore, unenrolled ? new StationEnrollmentClient(EnrollmentManager, StationStore, Http, snapshotStore: SnapshotStore) : null,
                 null, null, Sync);
     }
 

@@ -103,7 +103,7 @@ public sealed partial class DesktopBridgeDispatcher
         _stationStore = stationStore;
         _enrollmentClient = enrollmentClient
             ?? (enrollmentManager is not null && stationStore is not null
-                ? new StationEnrollmentClient(enrollmentManager, stationStore)
+                ? new StationEnrollmentClient(enrollmentManager, stationStore, snapshotStore: snapshotStore)
                 : null);
         _printerSpooler = printerSpooler ?? new WindowsPrinterDiscoveryAndSpooler();
         _labelAndA4Service = labelAndA4Service ?? new BarcodeLabelAndA4PrintService(_printerSpooler);

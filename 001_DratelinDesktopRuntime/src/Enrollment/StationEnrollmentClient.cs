@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Dratelin.Contracts.Stations;
 using Dratelin.Desktop.Runtime.Security;
 using Dratelin.Desktop.Runtime.Storage;
+using Dratelin.Desktop.Runtime.Snapshot;
 
 namespace Dratelin.Desktop.Runtime.Enrollment;
 
@@ -45,6 +46,7 @@ public sealed class StationEnrollmentClient : IDisposable
 {
     private readonly StationEnrollmentManager _enrollmentManager;
     private readonly EncryptedLocalStationStore _stationStore;
+    private readonly StationSnapshotStore? _snapshotStore;
     private readonly HttpClient _httpClient;
     private readonly bool _ownsHttpClient;
     private readonly bool _allowUncheckedInjectedHttpClient;
@@ -56,8 +58,10 @@ public sealed class StationEnrollmentClient : IDisposable
         StationEnrollmentManager enrollmentManager,
         EncryptedLocalStationStore stationStore,
         HttpClient? httpClient = null,
-        string? pinnedCertificateSha256 = null)
+        string? pinnedCertificateSha256 = null,
+        StationSnapshotStore? snapshotStore = null)
     {
+        _snapshotStore = snapshotStore;
         _enrollmentManager = enrollmentManager ?? throw new ArgumentNullException(nameof(enrollmentManager));
         _stationStore = stationStore ?? throw new ArgumentNullException(nameof(stationStore));
 
@@ -255,6 +259,11 @@ public sealed class StationEnrollmentClient : IDisposable
 
         // ──────── الحقن والاستيراد الفعلي في الخزنة الداخلية ────────
         await _stationStore.ApplySnapshotAsync(snapshotDto, ct).ConfigureAwait(false);
+        // The snapshot store serves the offline-readiness check and the catalog reads.
+        if (_snapshotStore is not null)
+        {
+            await _snapshotStore.ApplySnapshotAsync(snapshotDto, ct).ConfigureAwait(false);
+        }
         
         // حفظ قاعدة السحابة المركزية في إعدادات الخزنة الآمنة
         await _stationStore.SaveSettingJsonAsync("cloud_base_url", cleanUrl, ct).ConfigureAwait(false);
