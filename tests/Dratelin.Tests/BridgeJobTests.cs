@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Dratelin.Contracts.Stations;
+using Dratelin.Desktop.Runtime.Printing;
 using Dratelin.Rules;
 using SkiaSharp;
 using Xunit;
@@ -303,6 +304,50 @@ public sealed class BridgeJobTests
         Assert.Equal(15_000, (await station.AskAsync("cash.ledger.view")).GetProperty("pendingLocalInboundMinor").GetInt64());
         var search = await station.AskAsync("search.global", new { query = "محمد" });
         Assert.Equal((1, 1, 2), (Count(search, "orders"), Count(search, "sales"), Count(search, "customers")));
+    }
+
+    [Fact]
+    public async Task Printer_jobs_reach_the_mapped_printers_and_an_unknown_printer_fails()
+    {
+        var spool = Path.Combine(Path.GetTempPath(), "dratelin-spool-" + Guid.NewGuid().ToString("N"));
+        var printer = new Dratelin.Stubs.PrinterStandIn.FolderPrinterSpoolerStandIn(spool, ["Receipt-80", "Label-203", "Office-A4"]);
+        using var station = await BridgeTestStation.CreateAsync(printer: printer);
+        try
+        {
+            await station.LoginAsync("mona", BridgeTestStation.SupervisorPin);
+            var listed = await station.AskAsync("printer.list");
+            Assert.Equal(3, listed.GetProperty("printers").GetArrayLength());
+
+            await station.AskAsync("printer.saveMapping", new { receiptPrinterName = "Receipt-80", labelPrinterName = "Label-203", a4PrinterName = "Office-A4", paperWidthMm = 80 });
+            Assert.Equal("Label-203", (await station.StationStore.LoadPrinterMappingAsync())!.LabelPrinterName);
+            Assert.Equal("Office-A4", (await station.AskAsync("printer.getMapping")).GetProperty("mapping").GetProperty("a4PrinterName").GetString());
+
+            foreach (var (name, payload) in new (string, object)[]
+            {
+                ("printer.kickDrawer", new { }),
+                ("printer.printLabel", new { barcodeValue = "RO-2611-0042", line1 = "أحمد" }),
+                ("printer.printDocument", new { document = new { documentNumber = "INV-0042", totalAmountMinor = 12550 } }),
+                ("printer.testPage", new { kind = "receipt" }),
+                ("printer.testPage", new { kind = "a4" }),
+            })
+            {
+                var reply = await station.AskAsync(name, payload);
+                Assert.True(reply.GetProperty("success").GetBoolean(), name + " " + reply.GetRawText());
+            }
+
+            var jobs = Directory.GetFiles(spool).Select(Path.GetFileName).Order().ToArray();
+            Assert.Equal(5, jobs.Length);
+            Assert.Equal(EscPosArabicRasterRenderer.CreateCashDrawerKickBytes(), File.ReadAllBytes(Directory.GetFiles(spool, "1-*").Single()));
+            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Directory.GetFiles(spool, "5-*").Single()), 0, 4));
+
+            await station.AskAsync("printer.saveMapping", new { receiptPrinterName = "Missing-Printer" });
+            Assert.False((await station.AskAsync("printer.kickDrawer")).GetProperty("success").GetBoolean());
+            Assert.Equal(5, Directory.GetFiles(spool).Length);
+        }
+        finally
+        {
+            Directory.Delete(spool, recursive: true);
+        }
     }
 
     private static async Task<BridgeTestStation> OpenShiftAsync(bool withLease = true)

@@ -42,7 +42,7 @@ internal sealed class BridgeTestStation : IDisposable
     private readonly ECDsa _leaseKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly StationIsolatedDatabaseKeys _keys;
 
-    private BridgeTestStation(bool workspaceMode, bool unenrolled)
+    private BridgeTestStation(bool workspaceMode, bool unenrolled, IWindowsPrinterDiscoveryAndSpooler? printer)
     {
         var security = Path.Combine(_root, "security");
         _keys = new DesktopStationKeyMaterialManager(security, new TestSecretProtector()).LoadOrCreateIsolatedDatabaseKeys();
@@ -65,7 +65,7 @@ internal sealed class BridgeTestStation : IDisposable
                 null, new SampleDocumentPrintEngine("Segoe UI"), null, "1.0.0", null,
                 EnrollmentManager, SnapshotStore, SessionManager, Leases, Time, Operations,
                 AttachmentStore, StationStore, unenrolled ? new StationEnrollmentClient(EnrollmentManager, StationStore, Http, snapshotStore: SnapshotStore) : null,
-                null, null, Sync);
+                printer, null, Sync);
     }
 
     public CloudStandInHandler Cloud { get; } = new();
@@ -87,9 +87,9 @@ internal sealed class BridgeTestStation : IDisposable
     /// Starts the stores in MainWindow's order; an unenrolled station gets no snapshot, since only
     /// enrollment brings one.
     /// </summary>
-    public static async Task<BridgeTestStation> CreateAsync(bool workspaceMode = false, bool unenrolled = false)
+    public static async Task<BridgeTestStation> CreateAsync(bool workspaceMode = false, bool unenrolled = false, IWindowsPrinterDiscoveryAndSpooler? printer = null)
     {
-        var station = new BridgeTestStation(workspaceMode, unenrolled);
+        var station = new BridgeTestStation(workspaceMode, unenrolled, printer);
         await station.StationStore.InitializeAsync();
         await station.WorkspaceStore.InitializeAsync();
         await station.SnapshotStore.InitializeAsync();
@@ -154,7 +154,7 @@ internal sealed class BridgeTestStation : IDisposable
     [
         new(Guid.NewGuid(), "أحمد", "ahmed", "CASHIER", ["POS.SELL", "REP.INTAKE", "REP.WORK", "REP.DELIVER", "CASH.RECEIVE"],
             Argon2idCryptoEngine.HashSecret(CashierPin, memoryKiB: 64, iterations: 1, parallelism: 1)),
-        new(Guid.NewGuid(), "منى", "mona", "SUPERVISOR", ["POS.OVERRIDE", "POS.SELL"],
+        new(Guid.NewGuid(), "منى", "mona", "SUPERVISOR", ["POS.OVERRIDE", "POS.SELL", "PRN.MANAGE"],
             Argon2idCryptoEngine.HashSecret(SupervisorPin, memoryKiB: 64, iterations: 1, parallelism: 1)),
     ];
 
