@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Dratelin.Contracts.Stations;
+using Dratelin.Desktop.Runtime.Storage;
 using Dratelin.Desktop.Runtime.Time;
 using Dratelin.Rules;
 
@@ -407,47 +408,8 @@ public sealed class StationLeaseManager : IDisposable
         }
 
         _activeConnection?.Dispose();
-        var builder = new SqliteConnectionStringBuilder
-        {
-            DataSource = _databaseFilePath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
-            Pooling = false,
-        };
-
-        var connection = new SqliteConnection(builder.ToString());
-        connection.Open();
-        try
-        {
-            using (var keyCmd = connection.CreateCommand())
-            {
-                // The raw-key form must be the first statement on the connection, before any page
-                // is read.
-                keyCmd.CommandText = $"PRAGMA key = \"x'{Convert.ToHexString(_sqlCipherKey)}'\";";
-                keyCmd.ExecuteNonQuery();
-            }
-
-            using (var pragmaCmd = connection.CreateCommand())
-            {
-                // FULL sync makes a consumed cash window durable before the sale it admitted
-                // proceeds.
-                pragmaCmd.CommandText = "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = FULL;";
-                pragmaCmd.ExecuteNonQuery();
-            }
-
-            using (var verifyCmd = connection.CreateCommand())
-            {
-                // SQLCipher accepts a wrong key silently; this read makes it fail here instead.
-                verifyCmd.CommandText = "SELECT count(*) FROM sqlite_master;";
-                verifyCmd.ExecuteScalar();
-            }
-
-            _activeConnection = connection;
-            return connection;
-        }
-        catch
-        {
-            connection.Dispose();
-            throw;
-        }
+        // FULL sync makes a consumed cash window durable before the sale it admitted proceeds.
+        _activeConnection = EncryptedSqliteConnection.Open(_databaseFilePath, _sqlCipherKey, "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = FULL;");
+        return _activeConnection;
     }
 }

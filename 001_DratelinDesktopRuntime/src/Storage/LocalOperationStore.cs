@@ -765,44 +765,9 @@ public sealed class LocalOperationStore : IDisposable
             return _activeConnection;
         }
 
-        var connStringBuilder = new SqliteConnectionStringBuilder
-        {
-            DataSource = _databaseFilePath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
-            Pooling = false
-        };
-
-        var connection = new SqliteConnection(connStringBuilder.ToString());
-        connection.Open();
-        try
-        {
-            using (var keyCmd = connection.CreateCommand())
-            {
-                keyCmd.CommandText = $"PRAGMA key = \"x'{Convert.ToHexString(_sqlCipherKey)}'\";";
-                keyCmd.ExecuteNonQuery();
-            }
-
-            using (var pragmaCmd = connection.CreateCommand())
-            {
-                pragmaCmd.CommandText =
-                    "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = NORMAL; PRAGMA foreign_keys = ON;";
-                pragmaCmd.ExecuteNonQuery();
-            }
-
-            using (var verifyCmd = connection.CreateCommand())
-            {
-                verifyCmd.CommandText = "SELECT count(*) FROM sqlite_master;";
-                verifyCmd.ExecuteScalar();
-            }
-
-            _activeConnection = connection;
-            return _activeConnection;
-        }
-        catch
-        {
-            connection.Dispose();
-            throw;
-        }
+        _activeConnection = EncryptedSqliteConnection.Open(_databaseFilePath, _sqlCipherKey,
+            "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = NORMAL; PRAGMA foreign_keys = ON;");
+        return _activeConnection;
     }
 
     public void Dispose()

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
+using Dratelin.Desktop.Runtime.Storage;
 using Dratelin.Rules;
 
 namespace Dratelin.Desktop.Runtime.Time;
@@ -279,48 +280,10 @@ public sealed class TrustedTimeTracker : IDisposable
         }
 
         _activeConnection?.Dispose();
-        var builder = new SqliteConnectionStringBuilder
-        {
-            DataSource = _databaseFilePath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
-            Pooling = false,
-        };
-
-        var connection = new SqliteConnection(builder.ToString());
-        connection.Open();
-        try
-        {
-            using (var keyCmd = connection.CreateCommand())
-            {
-                // The raw-key form must be the first statement on the connection, before any page
-                // is read.
-                keyCmd.CommandText = $"PRAGMA key = \"x'{Convert.ToHexString(_sqlCipherKey)}'\";";
-                keyCmd.ExecuteNonQuery();
-            }
-
-            using (var pragmaCmd = connection.CreateCommand())
-            {
-                // FULL sync makes an appended record durable before the station starts writing on
-                // the strength of it.
-                pragmaCmd.CommandText = "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = FULL;";
-                pragmaCmd.ExecuteNonQuery();
-            }
-
-            using (var verifyCmd = connection.CreateCommand())
-            {
-                // SQLCipher accepts a wrong key silently; this read makes it fail here instead.
-                verifyCmd.CommandText = "SELECT count(*) FROM sqlite_master;";
-                verifyCmd.ExecuteScalar();
-            }
-
-            _activeConnection = connection;
-            return connection;
-        }
-        catch
-        {
-            connection.Dispose();
-            throw;
-        }
+        // FULL sync makes an appended record durable before the station starts writing on
+        // the strength of it.
+        _activeConnection = EncryptedSqliteConnection.Open(_databaseFilePath, _sqlCipherKey, "PRAGMA cipher_compatibility = 4; PRAGMA journal_mode = WAL; PRAGMA synchronous = FULL;");
+        return _activeConnection;
     }
 
     private static long GetCurrentMonotonicElapsedTicks()
