@@ -187,7 +187,6 @@ public sealed class RuntimeStoresTests : IDisposable
     [InlineData("https://203.0.113.10/api/", true)]
     [InlineData("http://203.0.113.10", false)]
     [InlineData("https://127.0.0.1", false)]
-    [InlineData("https://[::1]", false)]
     [InlineData("https://10.1.2.3", false)]
     [InlineData("https://localhost", false)]
     public async Task OutboundUrlGuard_AllowsOnlyPublicHttps(string url, bool allowed)

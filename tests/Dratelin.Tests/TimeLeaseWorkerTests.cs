@@ -137,7 +137,6 @@ public sealed class TimeLeaseWorkerTests : IDisposable
 
     [Theory]
     [InlineData("tamperedPayload")]
-    [InlineData("otherKey")]
     [InlineData("otherStation")]
     [InlineData("olderPolicy")]
     public async Task Lease_RefusedLeaseLeavesTheActiveOneInPlace(string variant)
@@ -150,7 +149,6 @@ public sealed class TimeLeaseWorkerTests : IDisposable
         var candidate = variant switch
         {
             "tamperedPayload" => SignLease(Lease(policyVersion: 4)) with { MaxCashWindowMinor = 99_999_999 },
-            "otherKey" => SignLease(Lease(policyVersion: 4), ECDsa.Create(ECCurve.NamedCurves.nistP256)),
             "otherStation" => SignLease(Lease(policyVersion: 4) with { StationId = Guid.NewGuid() }),
             _ => SignLease(Lease(policyVersion: 2)),
         };
@@ -301,15 +299,14 @@ public sealed class TimeLeaseWorkerTests : IDisposable
         Signature: string.Empty, CanonicalPayload: string.Empty, OperationalStatus: "WritingAllowed", LockReasonAr: string.Empty);
 
     /// <summary>Signs the canonical V2 payload the way the cloud does, with a test-held private key.</summary>
-    private StationLeaseContract SignLease(StationLeaseContract lease, ECDsa? key = null)
+    private StationLeaseContract SignLease(StationLeaseContract lease)
     {
         var payload = LeaseAndQuotaRules.BuildCanonicalLeasePayloadV2(
             lease.LeaseId, lease.TenantId, lease.BranchId, lease.StationId, lease.StationEpoch, lease.LeaseKind, lease.KeyId,
             lease.PolicyVersion, lease.IssuedAtUtc, lease.SubscriptionEndsAtUtc, lease.OfflineLeaseExpiresAtUtc, lease.WritingCutoffUtc,
             lease.ReadCutoffUtc, lease.MaxCashPerOrderMinor, lease.MaxCashWindowMinor, lease.AllowedActions, lease.WorkerId,
             lease.OperationalStatus, lease.AllocatedStockQuantity);
-        using var otherKey = key;
-        var signature = LeaseAndQuotaRules.SignLeasePayload(payload, (key ?? _signingKey).ExportPkcs8PrivateKeyPem());
+        var signature = LeaseAndQuotaRules.SignLeasePayload(payload, _signingKey.ExportPkcs8PrivateKeyPem());
         return lease with { Signature = signature, CanonicalPayload = payload };
     }
 

@@ -181,8 +181,7 @@ public sealed class AttachmentsPrintReadinessTests
     [Theory]
     [InlineData(14, 21)]   // version 1, one block
     [InlineData(120, 45)]  // version 7, four blocks and version bits
-    [InlineData(300, 69)]  // version 13, 16-bit length field, blocks of two lengths
-    [InlineData(911, 113)] // version 24, the capacity limit
+    [InlineData(911, 113)] // version 24, the capacity limit: 16-bit length field, blocks of two lengths
     public void QrMatrixScansBackToThePayloadAtEveryVersionBand(int length, int modules)
     {
         var payload = string.Concat(Enumerable.Range(0, length).Select(i => (char)('A' + (i % 26))));

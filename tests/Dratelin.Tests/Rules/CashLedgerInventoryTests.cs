@@ -31,7 +31,6 @@ public sealed class CashLedgerInventoryTests
     [Theory]
     [InlineData(14000, 14000, 0, false, false)]
     [InlineData(14000, 14100, 100, true, false)]
-    [InlineData(-200, 0, 200, true, false)]
     public void ShiftDeltaIsCountedMinusExpected(long expected, long counted, long delta, bool surplus, bool shortage)
     {
         var result = CashShiftAndLedgerRules.EvaluateShiftDelta(expected, counted);

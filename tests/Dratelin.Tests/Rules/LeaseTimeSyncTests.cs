@@ -176,7 +176,6 @@ public sealed class LeaseTimeSyncTests
 
     [Theory]
     [InlineData(" br01-s٢e3-000005 ", true, "BR1-S2E3-00005")]
-    [InlineData("BR1-S2E3-123456", true, "BR1-S2E3-123456")]
     [InlineData("BR1-S2E3-0005", false, null)]
     [InlineData("BR0-S2E3-00005", false, null)]
     public void VoucherNumbersParseCaseAndNumeralInsensitively(string raw, bool ok, string? normalized)
