@@ -584,7 +584,7 @@ public sealed partial class DesktopBridgeDispatcher
                                 : "info",
                         localValue = r.ConflictId.HasValue ? "العملية المحلية (محفوظة على المحطة)" : (r.ResultRef ?? "—"),
                         remoteValue = r.ConflictId.HasValue ? "وثيقة السحابة الرسمية" : (string.Equals(r.Status, "Accepted", StringComparison.OrdinalIgnoreCase) ? "مؤكدة ومعتمدة" : "بانتظار التأكيد"),
-                        messageAr = string.Join(" — ", new[] { r.MessageAr }.Where(v => !string.IsNullOrWhiteSpace(v))),
+                        messageAr = r.MessageAr,
                         reportedAtUtc = r.AcknowledgedAtUtc.ToString("O")
                     })
                     .ToArray();
