@@ -20,16 +20,6 @@ namespace Dratelin.Desktop.Runtime.Lease;
 /// </summary>
 public sealed class StationLeaseManager : IDisposable
 {
-    /// <summary>
-    /// Batteries_V2.Init registers the bundled native SQLite provider once per process, before the
-    /// first connection opens.
-    /// </summary>
-    private static readonly Lazy<bool> SqlCipherInitialized = new(() =>
-    {
-        SQLitePCL.Batteries_V2.Init();
-        return true;
-    });
-
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private const string ReprintActionCode = "DOC.REPRINT";
@@ -51,8 +41,6 @@ public sealed class StationLeaseManager : IDisposable
         TrustedTimeTracker timeTracker,
         string leaseSigningPublicKeyPem)
     {
-        _ = SqlCipherInitialized.Value;
-
         ArgumentException.ThrowIfNullOrWhiteSpace(databaseFilePath);
         ArgumentNullException.ThrowIfNull(timeTracker);
         ArgumentException.ThrowIfNullOrWhiteSpace(leaseSigningPublicKeyPem);

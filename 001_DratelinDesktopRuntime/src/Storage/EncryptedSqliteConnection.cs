@@ -9,6 +9,15 @@ namespace Dratelin.Desktop.Runtime.Storage;
 /// </summary>
 internal static class EncryptedSqliteConnection
 {
+    /// <summary>
+    /// Batteries_V2.Init registers the bundled native SQLite provider once per process, before the
+    /// first connection opens.
+    /// </summary>
+    static EncryptedSqliteConnection()
+    {
+        SQLitePCL.Batteries_V2.Init();
+    }
+
     public static SqliteConnection Open(string databaseFilePath, byte[] sqlCipherKey, string pragmas)
     {
         var builder = new SqliteConnectionStringBuilder

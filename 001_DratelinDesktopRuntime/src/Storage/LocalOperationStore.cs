@@ -23,12 +23,6 @@ public sealed class LocalOperationStore : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    private static readonly Lazy<bool> SqlCipherInitialized = new(() =>
-    {
-        SQLitePCL.Batteries_V2.Init();
-        return true;
-    });
-
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>
@@ -50,7 +44,6 @@ public sealed class LocalOperationStore : IDisposable
 
     public LocalOperationStore(string databaseFilePath, ReadOnlySpan<byte> sqlCipherKey)
     {
-        _ = SqlCipherInitialized.Value;
         ArgumentException.ThrowIfNullOrWhiteSpace(databaseFilePath);
         if (sqlCipherKey.Length != 32)
         {
@@ -200,10 +193,7 @@ public sealed class LocalOperationStore : IDisposable
                 return Refused($"هذه العملية مسجلة مسبقاً برقم السند {existingVoucher}.");
             }
 
-            var consumedCash = lease.ConsumedCashWindowMinor + (long)await ScalarAsync(conn, tx, """
-    SELECT (SELECT COALESCE(SUM(amount_minor), 0) FROM local_cash_receipts WHERE branch_id = $bid AND created_at_utc >= $since)
-         + (SELECT COALESCE(SUM(total_amount_minor), 0) FROM local_pos_sales WHERE branch_id = $bid AND created_at_utc >= $since);
-    """, lease, ct).ConfigureAwait(false);
+            var consumedCash = await ConsumedCashAsync(conn, tx, lease, ct).ConfigureAwait(false);
 
             if (!LocalOperationRules.ValidateRepairPayment(
                     request.AmountMinor,
@@ -321,10 +311,7 @@ public sealed class LocalOperationStore : IDisposable
                 return Refused($"هذه العملية مسجلة مسبقاً برقم الفاتورة {existingVoucher}.");
             }
 
-            var consumedCash = lease.ConsumedCashWindowMinor + (long)await ScalarAsync(conn, tx, """
-    SELECT (SELECT COALESCE(SUM(amount_minor), 0) FROM local_cash_receipts WHERE branch_id = $bid AND created_at_utc >= $since)
-         + (SELECT COALESCE(SUM(total_amount_minor), 0) FROM local_pos_sales WHERE branch_id = $bid AND created_at_utc >= $since);
-    """, lease, ct).ConfigureAwait(false);
+            var consumedCash = await ConsumedCashAsync(conn, tx, lease, ct).ConfigureAwait(false);
             var remainingStock = lease.AllocatedStockQuantity - await ScalarAsync(conn, tx, """
     SELECT COALESCE(SUM(i.quantity), 0) FROM local_sale_items i
     JOIN local_pos_sales s ON s.sale_id = i.sale_id
@@ -615,6 +602,16 @@ public sealed class LocalOperationStore : IDisposable
     /// </summary>
     private static long RemainingUnderCap(long capMinor, long usedMinor)
         => capMinor > 0 ? Math.Max(0L, capMinor - usedMinor) : long.MaxValue;
+
+    /// <summary>
+    /// Cash the lease already counts, plus what this store recorded for the branch since the lease
+    /// was issued.
+    /// </summary>
+    private static async Task<long> ConsumedCashAsync(SqliteConnection conn, SqliteTransaction tx, LocalLeaseRecord lease, CancellationToken ct)
+        => lease.ConsumedCashWindowMinor + (long)await ScalarAsync(conn, tx, """
+    SELECT (SELECT COALESCE(SUM(amount_minor), 0) FROM local_cash_receipts WHERE branch_id = $bid AND created_at_utc >= $since)
+         + (SELECT COALESCE(SUM(total_amount_minor), 0) FROM local_pos_sales WHERE branch_id = $bid AND created_at_utc >= $since);
+    """, lease, ct).ConfigureAwait(false);
 
     /// <summary>
     /// Runs a sum scoped to the lease's branch and to records made since the lease was issued

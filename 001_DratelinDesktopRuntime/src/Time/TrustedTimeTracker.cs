@@ -18,16 +18,6 @@ namespace Dratelin.Desktop.Runtime.Time;
 /// </summary>
 public sealed class TrustedTimeTracker : IDisposable
 {
-    /// <summary>
-    /// Batteries_V2.Init registers the bundled native SQLite provider once per process, before the
-    /// first connection opens.
-    /// </summary>
-    private static readonly Lazy<bool> SqlCipherInitialized = new(() =>
-    {
-        SQLitePCL.Batteries_V2.Init();
-        return true;
-    });
-
     private const string BrokenChainReasonAr = "تعذر التحقق من سلامة سجل التوقيت المحلي للمحطة (سجل معدل أو تالف)؛ تم إيقاف الكتابة لحين التحقق من التوقيت عبر الإنترنت.";
 
     private readonly string _databaseFilePath;
@@ -47,8 +37,6 @@ public sealed class TrustedTimeTracker : IDisposable
 
     public TrustedTimeTracker(string databaseFilePath, ReadOnlySpan<byte> sqlCipherKey, ReadOnlySpan<byte> hmacKey)
     {
-        _ = SqlCipherInitialized.Value;
-
         ArgumentException.ThrowIfNullOrWhiteSpace(databaseFilePath);
         if (sqlCipherKey.Length != 32)
         {
