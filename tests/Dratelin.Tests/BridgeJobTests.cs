@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Dratelin.Contracts.Stations;
+using Dratelin.Contracts.Sync;
 using Dratelin.Desktop.Runtime.Printing;
 using Dratelin.Rules;
 using SkiaSharp;
@@ -165,6 +166,19 @@ public sealed class BridgeJobTests
         Assert.Equal(2m, Assert.Single(detail.GetProperty("lines").EnumerateArray()).GetProperty("quantity").GetDecimal());
         Assert.Equal(6500, station.Leases.ActiveLease!.ConsumedCashWindowMinor);
         Assert.Equal(2, (await station.StationStore.ListQueuedOperationsAsync()).Count(q => q.OperationType == "POS_SALE_CONFIRM"));
+    }
+
+    [Fact]
+    public async Task Pos_evaluation_keeps_the_floor_of_a_part_listed_after_the_first_500()
+    {
+        using var station = await OpenShiftAsync();
+        await station.StationStore.ApplyChangeFeedEntriesAsync(Enumerable.Range(1, 500)
+            .Select(n => new StationChangeFeedEntryContract(n, "CatalogPart", Guid.NewGuid(), "Upsert", $$"""{"partCode":"A-{{n}}","sellingPriceMinor":100}""", DateTimeOffset.UtcNow))
+            .ToList());
+
+        var evaluation = await station.AskAsync("pos.cart.evaluate", Cart(unitPriceMinor: 1500));
+
+        Assert.True(evaluation.GetProperty("requiresAnyPriceFloorOverride").GetBoolean());
     }
 
     [Fact]

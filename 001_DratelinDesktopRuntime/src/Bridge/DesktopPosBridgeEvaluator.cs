@@ -37,10 +37,9 @@ public static class DesktopPosBridgeEvaluator
         var branch = stationStore is null ? null : await stationStore.LoadBranchProfileAsync(ct).ConfigureAwait(false);
         var snapshotParts = stationStore is null
             ? Array.Empty<Dratelin.Contracts.Stations.SnapshotPartDto>()
-            : await stationStore.ListCatalogPartsAsync(null, 500, ct).ConfigureAwait(false);
+            : await stationStore.ListCatalogPartsAsync(null, int.MaxValue, ct).ConfigureAwait(false);
         // ToDictionary throws on a duplicate PartId or on a PartCode that differs only in case.
-        // Only the first 500 catalogue parts are listed, so parts beyond that are priced from the
-        // row as if uncatalogued.
+        // The whole catalogue is listed, so every catalogued part keeps its catalogue price and floor.
         var partsById = snapshotParts.ToDictionary(p => p.PartId);
         var partsByCode = snapshotParts.ToDictionary(p => p.PartCode, StringComparer.OrdinalIgnoreCase);
 
