@@ -169,7 +169,7 @@ public sealed class BarcodeLabelAndA4PrintService
             return new PrinterSpoolOutcome(false, 0, "محتوى مستند PDF غير صالح للطباعة المكتبية A4.", 13);
         }
 
-        // تمرير طباعة XPS المباشرة (XPS_PASS)
-        return _spooler.SendRawBytes(printerName, pdfBytes, documentTitle, "XPS_PASS");
+        // تمرير بيانات PDF مباشرة إلى الطابعة (RAW)
+        return _spooler.SendRawBytes(printerName, pdfBytes, documentTitle, "RAW");
     }
 }
