@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Dratelin.Contracts.Desktop;
 using Dratelin.Contracts.Stations;
+using Dratelin.Contracts.Sync;
 using Dratelin.Desktop.Runtime.Enrollment;
 using Dratelin.Desktop.Runtime.Lease;
 using Dratelin.Desktop.Runtime.Security;
@@ -132,6 +133,37 @@ public sealed class RuntimeStoresTests : IDisposable
 
         Assert.Equal("S1E1", (await snapshots.GetSnapshotMetadataAsync())!.StationEpoch);
         Assert.True(await snapshots.IsReadyForOfflineUseAsync());
+    }
+
+    [Fact]
+    public async Task StationStore_PurgedAndInitializedAgain_RecordsASale()
+    {
+        using var keys = LoadKeys();
+        using EncryptedLocalStationStore store = new(Path.Combine(_dataDir, "station.db"), keys.StationDbKey);
+        await store.InitializeAsync();
+        Task SellAsync() => store.RecordLocalPosSaleAsync(Guid.NewGuid(), "INV-" + Guid.NewGuid().ToString("N"), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
+            null, null, 2_500, "CASH", [new LocalPosSaleLineInput(Guid.NewGuid(), "P-1", "بطارية", 1m, 2_500, 2_500, string.Empty)]);
+        await SellAsync();
+
+        await store.PurgeAndResetDatabaseAsync();
+        await store.InitializeAsync();
+        await SellAsync();
+
+        Assert.Single(await store.ListLocalPosSalesAsync(null, null));
+    }
+
+    [Fact]
+    public async Task StationStore_PartChangeWithoutAQuantityOrCode_KeepsTheStockOnHandAndTheCode()
+    {
+        using var keys = LoadKeys();
+        using EncryptedLocalStationStore store = new(Path.Combine(_dataDir, "station.db"), keys.StationDbKey);
+        await store.InitializeAsync();
+        var partId = Guid.NewGuid();
+        StationChangeFeedEntryContract Change(long sequence, string payloadJson) => new(sequence, "CatalogPart", partId, "Upsert", payloadJson, DateTimeOffset.UtcNow);
+
+        await store.ApplyChangeFeedEntriesAsync([Change(1, """{"partCode":"P-1","sellingPriceMinor":2500,"quantityOnHand":4}"""), Change(2, """{"sellingPriceMinor":2700}""")]);
+
+        Assert.Equal(("P-1", 2700L, 4), (await store.ListCatalogPartsAsync()).Select(p => (p.PartCode, p.SellingPriceMinor, p.QuantityOnHand)).Single());
     }
 
     [Fact]
