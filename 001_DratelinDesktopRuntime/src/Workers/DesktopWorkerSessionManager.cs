@@ -205,6 +205,7 @@ public sealed class DesktopWorkerSessionManager
         // Counted before any draft work so the count after the switch can be compared with it.
         var queueBefore = await GetQueueCountAsync(ct).ConfigureAwait(false);
         string? targetDraft = null;
+        Task? pendingDraftSave = null;
 
         lock (_lock)
         {
@@ -214,8 +215,8 @@ public sealed class DesktopWorkerSessionManager
             // station-store mode, and only if it is not blank.
             if (previousWorker is not null && previousWorker.UserId.HasValue && _stationStore != null && !string.IsNullOrWhiteSpace(draftToSave))
             {
-                // Not awaited, because await cannot appear inside a lock statement.
-                _ = _stationStore.SaveDraftAsync(
+                // Started here and awaited after the lock, because await cannot appear inside a lock statement.
+                pendingDraftSave = _stationStore.SaveDraftAsync(
                     Guid.Empty,
                     Guid.Empty,
                     previousWorker.UserId.Value,
@@ -238,6 +239,10 @@ public sealed class DesktopWorkerSessionManager
 
         // Loaded outside the lock because it is awaited. Until it completes, ActiveDraftJson is
         // null for the new worker.
+        if (pendingDraftSave != null)
+        {
+            await pendingDraftSave.ConfigureAwait(false);
+        }
         if (_stationStore != null)
         {
             targetDraft = await _stationStore.LoadDraftAsync(
