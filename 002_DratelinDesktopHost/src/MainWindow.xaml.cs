@@ -633,11 +633,14 @@ public partial class MainWindow
         // per-user location.
         Directory.CreateDirectory(userCacheFolder);
 
-        var coreEnvironment = await CoreWebView2Environment.CreateAsync(
-            browserExecutableFolder: null,
-            userDataFolder: userCacheFolder);
+        if (WorkspaceWebView.CoreWebView2 is null)
+        {
+            var coreEnvironment = await CoreWebView2Environment.CreateAsync(
+                browserExecutableFolder: null,
+                userDataFolder: userCacheFolder);
 
-        await WorkspaceWebView.EnsureCoreWebView2Async(coreEnvironment);
+            await WorkspaceWebView.EnsureCoreWebView2Async(coreEnvironment);
+        }
         var coreWebView = WorkspaceWebView.CoreWebView2;
         ApplyWebViewSecurityPolicy(coreWebView);
 
@@ -773,7 +776,7 @@ public partial class MainWindow
 
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (!e.IsSuccess && !_disposed)
+        if (!e.IsSuccess && !_disposed && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
         {
             ShowFallback(
                 "تعذر تحميل صفحة مساحة العمل المحلية",
