@@ -65,7 +65,7 @@ public static class InventoryCsvImportRules
             // A quote opens a quoted field only before any non-whitespace character of the field;
             // a quote appearing later, as in ab"c, is kept as a literal character, and leading
             // spaces before the opening quote stay in the value.
-            if (current == '"' && !fieldHadCharacters && fieldBuilder.Length == 0)
+            if (current == '"' && !fieldHadCharacters)
             {
                 inQuotedField = true;
                 fieldHadCharacters = true;

@@ -155,6 +155,8 @@ public sealed class CashLedgerInventoryTests
         Assert.Equal(new[] { "A1", "Cable, USB \"C\"", "150", "3" }, parsed.Table.Rows[0].Cells);
         Assert.Equal(new[] { "B2", "Case", "", "" }, parsed.Table.Rows[1].Cells);
         Assert.Equal(new[] { "C3", "multi\nline", "9", "1" }, parsed.Table.Rows[2].Cells);
+        // Spaces before an opening quote stay in the value, and the quoted comma does not split it.
+        Assert.Equal(new[] { "D4", "  x, y" }, InventoryCsvImportRules.ParseRfc4180Utf8Csv("sku,Name\nD4,  \"x, y\"").Table.Rows[0].Cells);
 
         var items = InventoryCsvImportRules.ResolveColumnMap(parsed.Table.Headers, CsvImportTargetKindRule.Items);
         Assert.Equal(
