@@ -200,9 +200,9 @@ public static class ZatcaTlvAndTaxRules
 
             int tag = raw[index++];
             int length = raw[index++];
-            // Lengths 0x81 and 0x82 are long-form markers; any other byte, including 0x80 and
-            // above, is read as the length itself.
-            if (length == 0x81)
+            // Lengths 0x81 and 0x82 are read as long-form markers only when a value of that
+            // single-byte length would run past the end; any other byte is the length itself.
+            if (length == 0x81 && index + length > raw.Length)
             {
                 if (index >= raw.Length)
                 {
@@ -211,7 +211,7 @@ public static class ZatcaTlvAndTaxRules
 
                 length = raw[index++];
             }
-            else if (length == 0x82)
+            else if (length == 0x82 && index + length > raw.Length)
             {
                 // Both length bytes must be present before reading them.
                 if (index + 1 >= raw.Length)

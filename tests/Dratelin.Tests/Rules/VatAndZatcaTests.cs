@@ -49,6 +49,17 @@ public sealed class VatAndZatcaTests
     }
 
     [Fact]
+    public void SellerNameOf129BytesDecodesBackFromItsSingleByteLength()
+    {
+        var name = new string('a', 129);
+
+        var base64 = ZatcaTlvAndTaxRules.EncodePhase1QrBase64(name, "300000000000003", DateTimeOffset.UnixEpoch, 1m, 0m);
+
+        Assert.True(ZatcaTlvAndTaxRules.TryDecodeTlvQrBase64(base64, out var decoded));
+        Assert.Equal(name, decoded!.SellerName);
+    }
+
+    [Fact]
     public void EncodingRefusesAnInvalidVatNumber()
     {
         Assert.Throws<ArgumentException>(() => ZatcaTlvAndTaxRules.EncodePhase1QrBase64("S", "123", DateTimeOffset.UnixEpoch, 1m, 0m));
