@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Dratelin.Rules
 {
     /// <summary>
-    /// Deterministic domain rules for Advanced Expandable MVPs (Batches 19–25).
+    /// Deterministic domain rules for Advanced Expandable MVPs.
     /// Pure static logic mappings with stateless evaluations, keeping the application
     /// layer (Dratelin.Api / Dratelin.Application) free from heavy domain math and state coupling.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Text.Unicode;
 namespace Dratelin.Rules;
 
 /// <summary>
-/// PHASES 1–4 (Ledger matrix): مطابقة عربية/أرقام عربية للبحث، مفاتيح هاتف موحّدة، تمويه PII،
+/// مطابقة عربية/أرقام عربية للبحث، مفاتيح هاتف موحّدة، تمويه PII،
 /// قرار تصدير، ورابط واتساب مسودة — بلا مسارات HTTP ولا EF.
 /// </summary>
 public static class ReportingAndSearchRules

@@ -3,7 +3,7 @@ using System;
 namespace Dratelin.Contracts.CustomersAndDevices;
 
 /// <summary>
-/// Create-customer payload for POST /api/customers (Layer M.4).
+/// Create-customer payload for POST /api/customers.
 /// </summary>
 public sealed record CreateCustomerRequest(
     string DisplayName,

@@ -3,7 +3,7 @@ using System;
 namespace Dratelin.Contracts.CustomersAndDevices;
 
 /// <summary>
-/// Detail-grade customer envelope for <c>GET /api/customers/{id}</c>. Extends Layer M.3 summary with audit fields and
+/// Detail-grade customer envelope for <c>GET /api/customers/{id}</c>. Extends the customer summary with audit fields and
 /// identity refinements used by the Privacy Shield drill-down + edit flows.
 /// </summary>
 public sealed record GetCustomerDetailResponse(

@@ -1,7 +1,7 @@
 namespace Dratelin.Contracts.CustomersAndDevices;
 
 /// <summary>
-/// Update-customer payload for <c>PATCH /api/customers/{id}</c> (Layer M.4). <see cref="ExpectedVersion"/> drives
+/// Update-customer payload for <c>PATCH /api/customers/{id}</c>. <see cref="ExpectedVersion"/> drives
 /// optimistic concurrency; stale writes return <c>customer_version_conflict</c>.
 /// </summary>
 public sealed record UpdateCustomerRequest(

@@ -1,7 +1,7 @@
 namespace Dratelin.Contracts.Organization;
 
 /// <summary>
-/// V59 — Handoff details for a directly onboarded member. Surfaces the current raw
+/// Handoff details for a directly onboarded member. Surfaces the current raw
 /// invite token, activation URL and temporary passcode so a caller who lost the
 /// original handoff payload can still re-render the share UI.
 /// </summary>

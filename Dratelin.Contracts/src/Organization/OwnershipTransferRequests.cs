@@ -1,7 +1,7 @@
 namespace Dratelin.Contracts.Organization;
 
 /// <summary>
-/// V54 — owner picks a target manager and starts an ownership transfer.
+/// Owner picks a target manager and starts an ownership transfer.
 /// </summary>
 public sealed record InitiateOwnershipTransferRequest(
     Guid OperationId,
@@ -9,7 +9,7 @@ public sealed record InitiateOwnershipTransferRequest(
     string ReasonAr);
 
 /// <summary>
-/// V54 — target manager accepts the transfer. ExpectedVersion is the version the
+/// Target manager accepts the transfer. ExpectedVersion is the version the
 /// pending state is expected to be at (OCC).
 /// </summary>
 public sealed record AcceptOwnershipTransferRequest(

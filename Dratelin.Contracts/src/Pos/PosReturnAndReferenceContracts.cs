@@ -4,7 +4,7 @@ namespace Dratelin.Contracts.Pos;
 // DTOs read from the POS services. These live in the neutral
 // Dratelin.Contracts assembly so services consume them without
 // referencing module csproj files, per the decoupling rule. Read
-// contracts never expose EF entities per AGENTS.md §3 rule 12.
+// contracts never expose EF entities.
 // ==========================================================================
 
 /// <summary>
