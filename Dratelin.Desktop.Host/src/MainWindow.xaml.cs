@@ -588,7 +588,6 @@ public partial class MainWindow
 
         // 5. Bind JS ↔ C# bridge dispatcher
         var bundledUiVersion = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "1.0.0";
-        var browserVersion = webView2Probe.BrowserVersion;
 
         // Thermal receipt logo from the UI assets, if present
         byte[]? officialLogoBytes = null;
@@ -610,7 +609,7 @@ public partial class MainWindow
             _printEngine,
             officialLogoBytes,
             bundledUiVersion,
-            browserVersion,
+            webView2Probe.BrowserVersion,
             _enrollmentManager,
             _snapshotStore,
             _sessionManager,

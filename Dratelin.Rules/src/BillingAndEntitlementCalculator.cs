@@ -132,11 +132,9 @@ namespace Dratelin.Rules
             // Remaining days are capped at the cycle length, so the credit never exceeds the full
             // difference. For example, a difference of 3000 with 10 of 30 days left gives 1000.
             var safeRemainingDays = Math.Min(totalDaysInCycle, remainingDaysInCycle);
-            var proratedCredit = (long)Math.Round(
+            return (long)Math.Round(
                 ((decimal)fullCostDifference * safeRemainingDays) / totalDaysInCycle,
                 MidpointRounding.AwayFromZero);
-
-            return proratedCredit;
         }
 
         /// <summary>

@@ -263,11 +263,10 @@ public static class ComplexCommissionAndHrRules
             return 0L;
         }
 
-        long commission = (long)Math.Round(
+        return (long)Math.Round(
             grossMargin * (commissionPercent / 100m),
             MidpointRounding.AwayFromZero
         );
-        return commission;
     }
 
     public static (bool IsValid, string? Error) ValidateAttendanceEvent(

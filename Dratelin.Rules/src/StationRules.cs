@@ -64,17 +64,17 @@ public static partial class StationRules
         // TryParse fails on digit runs too large for an int, so an overlong token is rejected
         // instead of throwing.
         if (int.TryParse(match.Groups["station"].ValueSpan, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var station) &&
-            int.TryParse(match.Groups["epoch"].ValueSpan, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var eValue))
+            int.TryParse(match.Groups["epoch"].ValueSpan, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var parsedEpoch))
         {
             // Zero, including forms like "S0E1" or "S00E1", is rejected to match what
             // FormatStationEpoch accepts. Leading zeros such as "S01E2" still parse.
-            if (station <= 0 || eValue <= 0)
+            if (station <= 0 || parsedEpoch <= 0)
             {
                 return false;
             }
 
             stationNumber = station;
-            epoch = eValue;
+            epoch = parsedEpoch;
             return true;
         }
 
@@ -161,8 +161,7 @@ public static partial class StationRules
     {
         ArgumentNullException.ThrowIfNull(bytes);
 
-        var hash = SHA256.HashData(bytes);
-        return Convert.ToHexStringLower(hash);
+        return Convert.ToHexStringLower(SHA256.HashData(bytes));
     }
 
     /// <summary>

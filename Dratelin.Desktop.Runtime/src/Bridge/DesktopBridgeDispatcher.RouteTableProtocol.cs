@@ -23,8 +23,7 @@ public sealed class DesktopBridgeDispatcher
     public async Task<object> DispatchForNativeHostAsync(object request)
     {
         var outcome = await DispatchCoreAsync(request).ConfigureAwait(false);
-        var payload = new { ok = outcome.Accepted, error = outcome.RejectionCode, json = outcome.ResponseJson };
-        return payload;
+        return new { ok = outcome.Accepted, error = outcome.RejectionCode, json = outcome.ResponseJson };
     }
 
     /// <summary>Console and non-native probes may still use the bool+string completion shape.</summary>

@@ -621,15 +621,15 @@ public sealed partial class DesktopBridgeDispatcher
                     result = new { success = true, processed, messageAr = processed > 0 ? $"تمت مزامنة {processed} عملية بنجاح." : "جميع عمليات المحطة متزامنة." }
                 };
             }
-            var queue = _stationStore != null
+            var queueCount = _stationStore != null
                 ? await _stationStore.GetQueueCountAsync(ct).ConfigureAwait(false)
                 : 0;
             return new
             {
                 status = "committed",
                 receiptId = Guid.NewGuid().ToString("D"),
-                message = queue > 0 ? $"يوجد {queue} عملية محفوظة محلياً بانتظار توفر اتصال الخادم السحابي." : "لا توجد عمليات معلقة؛ المحطة متزامنة بالكامل.",
-                result = new { success = true, processed = 0, messageAr = queue > 0 ? $"يوجد {queue} عملية محفوظة محلياً بانتظار الاتصال السحابي." : "المحطة متزامنة بالكامل." }
+                message = queueCount > 0 ? $"يوجد {queueCount} عملية محفوظة محلياً بانتظار توفر اتصال الخادم السحابي." : "لا توجد عمليات معلقة؛ المحطة متزامنة بالكامل.",
+                result = new { success = true, processed = 0, messageAr = queueCount > 0 ? $"يوجد {queueCount} عملية محفوظة محلياً بانتظار الاتصال السحابي." : "المحطة متزامنة بالكامل." }
             };
         }
 
@@ -649,7 +649,6 @@ public sealed partial class DesktopBridgeDispatcher
             return adminReadResult;
         }
 
-        var printerOrEnrollmentResult = await DispatchPrinterAndEnrollmentOperationsAsync(messageName, payload, ct).ConfigureAwait(false);
-        return printerOrEnrollmentResult;
+        return await DispatchPrinterAndEnrollmentOperationsAsync(messageName, payload, ct).ConfigureAwait(false);
     }
 }

@@ -265,9 +265,7 @@ public sealed class DesktopWorkerSessionManager
             throw new InvalidOperationException("CRITICAL: Local sync queue count mismatch during worker switch.");
         }
 
-        var finalSession = ActiveSession;
-        var finalQueue = queueAfter;
-        return new DesktopWorkerSwitchResultContract(true, "تم تبديل العامل وعزل المسودة مع الحفاظ الكامل على طابور المزامنة.", finalSession, finalQueue);
+        return new DesktopWorkerSwitchResultContract(true, "تم تبديل العامل وعزل المسودة مع الحفاظ الكامل على طابور المزامنة.", ActiveSession, queueAfter);
     }
 
     public void Logout()

@@ -39,8 +39,7 @@ public static class ContainerExtensions
     /// <summary>A paragraph of text, wrapped at spaces to the available width (and at line feeds).</summary>
     public static TextSpanDescriptor Text(this IContainer container, string? text)
     {
-        var element = Fill(container, new TextElement(text ?? string.Empty));
-        return new TextSpanDescriptor(element);
+        return new TextSpanDescriptor(Fill(container, new TextElement(text ?? string.Empty)));
     }
 
     /// <summary>An encoded image (PNG, WebP, JPEG...) scaled to the available width, keeping its aspect ratio.</summary>
@@ -53,8 +52,7 @@ public static class ContainerExtensions
     /// <summary>A full-width horizontal line <paramref name="thickness"/> points thick.</summary>
     public static LineDescriptor LineHorizontal(this IContainer container, float thickness)
     {
-        var line = Fill(container, new LineElement(thickness));
-        return new LineDescriptor(line);
+        return new LineDescriptor(Fill(container, new LineElement(thickness)));
     }
 
     public static IContainer AlignLeft(this IContainer container) => Fill(container, new AlignElement(HorizontalAlignment.Left)).Child;
