@@ -218,35 +218,35 @@ internal static class AuditScreenshotRunner
 
             // The caption and status strip are redrawn here by hand, because the WebView2 preview
             // contains only the web content.
-            var ftclInactiveButton = new FormattedText("─   □   ✕", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, new SolidColorBrush(mutedColor), dpiScale);
-            dc.DrawText(ftclInactiveButton, new System.Windows.Point(16, (captionH - ftclInactiveButton.Height) / 2.0));
+            var inactiveButtonsText = new FormattedText("─   □   ✕", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, new SolidColorBrush(mutedColor), dpiScale);
+            dc.DrawText(inactiveButtonsText, new System.Windows.Point(16, (captionH - inactiveButtonsText.Height) / 2.0));
 
             dc.DrawRoundedRectangle(new SolidColorBrush(maroonColor), null, new Rect(targetWidth - 32, 9, 20, 20), 4, 4);
-            var ftclLetter = new FormattedText("ر", CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, Brushes.White, dpiScale)
+            var letterText = new FormattedText("ر", CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, Brushes.White, dpiScale)
             {
                 TextAlignment = TextAlignment.Center
             };
-            dc.DrawText(ftclLetter, new System.Windows.Point(targetWidth - 22, 10));
+            dc.DrawText(letterText, new System.Windows.Point(targetWidth - 22, 10));
 
-            var ftclCaption = new FormattedText(win.Title, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12.5, new SolidColorBrush(inkColor), dpiScale);
-            dc.DrawText(ftclCaption, new System.Windows.Point(targetWidth - 42, (captionH - ftclCaption.Height) / 2.0));
+            var captionText = new FormattedText(win.Title, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12.5, new SolidColorBrush(inkColor), dpiScale);
+            dc.DrawText(captionText, new System.Windows.Point(targetWidth - 42, (captionH - captionText.Height) / 2.0));
 
             if (visStatusStrip)
             {
                 dc.DrawRectangle(new SolidColorBrush(bgColor), null, new Rect(0, captionH, targetWidth, statusH));
                 dc.DrawLine(new Pen(new SolidColorBrush(borderColor), 1), new System.Windows.Point(0, captionH + statusH), new System.Windows.Point(targetWidth, captionH + statusH));
 
-                var ftclSyncText = new FormattedText(win.CurrentSyncStatusText, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, new SolidColorBrush(mutedColor), dpiScale);
-                dc.DrawText(ftclSyncText, new System.Windows.Point(targetWidth - 14, captionH + (statusH - ftclSyncText.Height) / 2.0));
+                var syncText = new FormattedText(win.CurrentSyncStatusText, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, new SolidColorBrush(mutedColor), dpiScale);
+                dc.DrawText(syncText, new System.Windows.Point(targetWidth - 14, captionH + (statusH - syncText.Height) / 2.0));
 
-                var ftclPendingText = new FormattedText(win.CurrentPendingQueueText, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, Brushes.White, dpiScale);
-                var pillW = ftclPendingText.Width + 20;
+                var pendingText = new FormattedText(win.CurrentPendingQueueText, CultureInfo.GetCultureInfo("ar-EG"), FlowDirection.RightToLeft, new Typeface("Segoe UI"), 12, Brushes.White, dpiScale);
+                var pillW = pendingText.Width + 20;
                 // The pill is 24 units tall and centred in the strip. Its width is the text width
                 // plus 10 of padding on each side, so with a 60-wide label it spans x = 14 to 94.
                 dc.DrawRoundedRectangle(new SolidColorBrush(maroonColor), null, new Rect(14, captionH + ((statusH - 24) / 2.0), pillW, 24), 10, 10);
                 // Right-to-left text is anchored at its right edge, so the origin sits 10 in from
                 // the pill's right side.
-                dc.DrawText(ftclPendingText, new System.Windows.Point(14 + pillW - 10, captionH + (statusH - ftclPendingText.Height) / 2.0));
+                dc.DrawText(pendingText, new System.Windows.Point(14 + pillW - 10, captionH + (statusH - pendingText.Height) / 2.0));
             }
 
             // The captured web frame is stretched into the remaining band, so any mismatch between

@@ -141,7 +141,7 @@ public static class Program
 
             using System.Net.Http.HttpClient backgroundHttpClient = new(httpMessageHandler, disposeHandler: false)
             {
-                BaseAddress = Uri.TryCreate(apiRoot, UriKind.Absolute, out Uri? base0) ? base0 : new Uri("https://app.dratelin.cloud"),
+                BaseAddress = Uri.TryCreate(apiRoot, UriKind.Absolute, out Uri? baseUri) ? baseUri : new Uri("https://app.dratelin.cloud"),
                 Timeout = TimeSpan.FromSeconds(20),
             };
 

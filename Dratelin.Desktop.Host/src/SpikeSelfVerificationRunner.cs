@@ -254,13 +254,13 @@ internal static class SpikeSelfVerificationRunner
                     shell.MinorUnitScale,
                     "Africa/Cairo",
                     ThermalMarkWebpBytes: thermalMarkBytes);
-                var docPos = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal80mm).RawBytes.Length;
-                var doc4a = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A4).RawBytes.Length;
-                var docCompact = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A5).RawBytes.Length;
-                var docPhone = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal58mm).RawBytes.Length;
+                var thermal80Bytes = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal80mm).RawBytes.Length;
+                var pdfA4Bytes = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A4).RawBytes.Length;
+                var pdfA5Bytes = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.A5).RawBytes.Length;
+                var thermal58Bytes = printEngine.RenderCommittedOrder(receiptInput, SamplePrintProfile.Thermal58mm).RawBytes.Length;
 
                 // Byte thresholds only confirm each profile produced a non-trivial document: over
-                // 500 bytes for the two 80 mm profiles, over 200 for compact and phone sheet.
+                // 500 bytes for thermal 80 mm and A4, over 200 for A5 and thermal 58 mm.
                 var succeeded = workspaceMounted && fontAwesomeLoaded && skipLinkPresent
                                && string.Equals(docOrigin, "https://app.dratelin.local", StringComparison.OrdinalIgnoreCase)
                                && string.Equals(docLang, "ar", StringComparison.OrdinalIgnoreCase)
@@ -268,7 +268,7 @@ internal static class SpikeSelfVerificationRunner
                                && string.Equals(normalizedBarcode, "R3-01428", StringComparison.Ordinal)
                                && savedVoucherNumber.StartsWith("BR1-S1E1-", StringComparison.Ordinal)
                                && pendingAfterReopen == 1
-                               && docPos > 500 && doc4a > 500 && docCompact > 200 && docPhone > 200
+                               && thermal80Bytes > 500 && pdfA4Bytes > 500 && pdfA5Bytes > 200 && thermal58Bytes > 200
                                && untrustedBridgeRejected;
 
                 return new DesktopSpikeVerificationReportContract(
@@ -286,10 +286,10 @@ internal static class SpikeSelfVerificationRunner
                     NormalizedArabicBarcodeSample: normalizedBarcode,
                     SavedVoucherNumber: savedVoucherNumber,
                     PendingQueueCountAfterReopen: pendingAfterReopen,
-                    SamplePdfA4Bytes: doc4a,
-                    SamplePdfA5Bytes: docCompact,
-                    SampleEscPos58Bytes: EscPosPosBytes(docPhone),
-                    SampleEscPos80Bytes: docPos,
+                    SamplePdfA4Bytes: pdfA4Bytes,
+                    SamplePdfA5Bytes: pdfA5Bytes,
+                    SampleEscPos58Bytes: EscPosPosBytes(thermal58Bytes),
+                    SampleEscPos80Bytes: thermal80Bytes,
                     UntrustedBridgeRejected: untrustedBridgeRejected,
                     FailureDetail: succeeded ? null : "One or more spike verification assertions did not match expected criteria.");
             }

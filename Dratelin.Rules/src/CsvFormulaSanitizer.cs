@@ -60,10 +60,10 @@ public static class CsvFormulaSanitizer
         // A trigger is detected either on the very first character or on the first character after
         // leading spaces, so " =SUM(..)" is also prefixed.
         var first = collapsed[0];
-        var second = collapsed.TrimStart(' ');
-        var second1 = second.Length > 0 ? second[0] : '\0';
+        var afterLeadingSpaces = collapsed.TrimStart(' ');
+        var firstAfterSpaces = afterLeadingSpaces.Length > 0 ? afterLeadingSpaces[0] : '\0';
 
-        var needsPrefix = IsFormulaTrigger(first) || IsFormulaTrigger(second1);
+        var needsPrefix = IsFormulaTrigger(first) || IsFormulaTrigger(firstAfterSpaces);
         // Checks the raw value, because a leading CR has already been replaced by a space in
         // collapsed.
         if (!needsPrefix && (rawValue[0] is '\t' or '\r'))

@@ -289,10 +289,10 @@ public static partial class CustomerAndDeviceNormalizationRules
 
         if (BuiltInPhoneProfiles.TryGetValue(normalizedCode, out var builtIn)) return builtIn;
 
-        var baseCode = normalizedCode.IndexOf('-', StringComparison.Ordinal);
-        if (baseCode > 0)
+        var dashIndex = normalizedCode.IndexOf('-', StringComparison.Ordinal);
+        if (dashIndex > 0)
         {
-            var fallbackCode = normalizedCode[..baseCode];
+            var fallbackCode = normalizedCode[..dashIndex];
             if (BuiltInPhoneProfiles.TryGetValue(fallbackCode, out var fallback))
             {
                 return fallback with { ProfileCode = normalizedCode };
@@ -531,13 +531,13 @@ public static partial class CustomerAndDeviceNormalizationRules
     /// </summary>
     public static (bool IsValidOrEmpty, string? OriginalTrimmed, string? NormalizedDigits, string? ErrorAr) NormalizeAndValidateImei(string? rawImei)
     {
-        var tokens = StripInvisibleFormatChars(rawImei)?.Trim();
-        if (string.IsNullOrWhiteSpace(tokens))
+        var trimmed = StripInvisibleFormatChars(rawImei)?.Trim();
+        if (string.IsNullOrWhiteSpace(trimmed))
         {
             return (true, null, null, null);
         }
 
-        var normalized = BarcodeAndNumeralNormalizer.NormalizeDigits(tokens);
+        var normalized = BarcodeAndNumeralNormalizer.NormalizeDigits(trimmed);
         var builder = new StringBuilder(normalized.Length);
 
         foreach (var ch in normalized)
@@ -553,7 +553,7 @@ public static partial class CustomerAndDeviceNormalizationRules
                 continue;
             }
 
-            return (false, tokens, null, "معرّف IMEI يجب أن يتكون من أرقام فقط دون حروف.");
+            return (false, trimmed, null, "معرّف IMEI يجب أن يتكون من أرقام فقط دون حروف.");
         }
 
         var digits = builder.ToString();
@@ -561,10 +561,10 @@ public static partial class CustomerAndDeviceNormalizationRules
         // forms. No checksum is computed.
         if (digits.Length is < 14 or > 17)
         {
-            return (false, tokens, digits, "طول معرّف IMEI يجب أن يكون بين 14 و17 رقماً مع حفظ الأصفار البادئة.");
+            return (false, trimmed, digits, "طول معرّف IMEI يجب أن يكون بين 14 و17 رقماً مع حفظ الأصفار البادئة.");
         }
 
-        return (true, tokens, digits, null);
+        return (true, trimmed, digits, null);
     }
 
     #endregion IMEI Validation

@@ -51,7 +51,7 @@ public static class DocumentVerificationCodeRules
         HMACSHA256.HashData(effectiveHmacKey, payloadBytes, hashBytes);
 
         Span<char> buffer = stackalloc char[CanonicalCodeLength];
-        int bufferBits = 0;
+        int bufferedBitCount = 0;
         int bitsBuffer = 0;
         int charIndex = 0;
 
@@ -60,14 +60,14 @@ public static class DocumentVerificationCodeRules
         for (int i = 0; i < 10; i++)
         {
             bitsBuffer = (bitsBuffer << 8) | hashBytes[i];
-            bufferBits += 8;
+            bufferedBitCount += 8;
 
             // Each input byte adds 8 bits and the loop drains whole 5-bit groups, most significant
             // first; at most 4 bits carry over to the next byte.
-            while (bufferBits >= 5 && charIndex < CanonicalCodeLength)
+            while (bufferedBitCount >= 5 && charIndex < CanonicalCodeLength)
             {
-                bufferBits -= 5;
-                int v = (bitsBuffer >> bufferBits) & 0b11111;
+                bufferedBitCount -= 5;
+                int v = (bitsBuffer >> bufferedBitCount) & 0b11111;
                 buffer[charIndex++] = CrockfordAlphabet[v];
             }
         }

@@ -237,7 +237,7 @@ public static class PosPricingAndSettlementRules
             // An item policy of any kind other than NoFloor overrides the category policy. This
             // choice only drives the margin-undefined flag; SalePriceFloor.Evaluate is given both
             // policies.
-            var itemFloor = input.ItemFloorPolicy.Kind != FloorSourceKind.NoFloor ? input.ItemFloorPolicy : input.CategoryFloorPolicy;
+            var effectiveFloorPolicy = input.ItemFloorPolicy.Kind != FloorSourceKind.NoFloor ? input.ItemFloorPolicy : input.CategoryFloorPolicy;
             string floorSourceCode = ResolveFloorSourceCode(input.ItemFloorPolicy, input.CategoryFloorPolicy);
             decimal costMajor = MajorDecimalFromMinorDecimal(input.UnitCostMinorForFloor, currency.MinorUnitScale);
             var floorEval = SalePriceFloor.Evaluate(unitNet, costMajor, currency.MinorUnitScale, input.ItemFloorPolicy, input.CategoryFloorPolicy);
@@ -248,7 +248,7 @@ public static class PosPricingAndSettlementRules
             long shortage = breached ? checked(effectiveFloorLineMinor - netAfter) : 0L;
             // A margin-over-cost floor with zero or negative cost is flagged as undefined instead
             // of failing pricing. The flag rolls into anyFloorAffected.
-            bool marginUndefined = itemFloor.Kind == FloorSourceKind.MarginPercentOverCost && input.UnitCostMinorForFloor <= 0m;
+            bool marginUndefined = effectiveFloorPolicy.Kind == FloorSourceKind.MarginPercentOverCost && input.UnitCostMinorForFloor <= 0m;
 
             if (breached) { anyFloorBreach = true; shortageTotal = checked(shortageTotal + shortage); }
             if (marginUndefined) anyMarginUndefined = true;

@@ -195,7 +195,7 @@ public static class ProductionReadinessAndPilotRules
 
         // 3. Pilot Centers: at least 3, covering all 3 segments
         var pilotCenters = input.PilotCenters ?? Array.Empty<PilotCenterEvaluationItem>();
-        var piloCentersCountMet = pilotCenters.Count >= TargetMinPilotCenters;
+        var pilotCentersCountMet = pilotCenters.Count >= TargetMinPilotCenters;
         var hasSegment1 = pilotCenters.Any(c => c.SegmentValue == 1);
         var hasSegment2 = pilotCenters.Any(c => c.SegmentValue == 2);
         var hasSegment3 = pilotCenters.Any(c => c.SegmentValue == 3);
@@ -204,7 +204,7 @@ public static class ProductionReadinessAndPilotRules
         // Centers count as met only when there are at least 3 centers and segments 1, 2 and 3 each
         // appear at least once. Three centers that are all segment 1 fail. The evidence text below
         // reports segment coverage only, not the count.
-        var centersMet = piloCentersCountMet && segmentsMet;
+        var centersMet = pilotCentersCountMet && segmentsMet;
         if (segmentsMet)
         {
             evidence.Add($"شملت عينة التجربة المدفوعة كافة شرائح النشاط: محل منفرد يديره صاحبه، مركز بفريق وفروع، ومركز متعدد الفروع.");
@@ -264,7 +264,7 @@ public static class ProductionReadinessAndPilotRules
         return new MarketPilotViabilityResult(
             interviewsMet,
             flowsMet,
-            piloCentersCountMet,
+            pilotCentersCountMet,
             segmentsMet,
             continuationMet,
             isViable,

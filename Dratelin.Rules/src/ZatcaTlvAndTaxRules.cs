@@ -243,7 +243,7 @@ public static class ZatcaTlvAndTaxRules
             || !byTag.TryGetValue(2, out var vatBytes)
             || !byTag.TryGetValue(3, out var tsBytes)
             || !byTag.TryGetValue(4, out var totalBytes)
-            || !byTag.TryGetValue(5, out var vatBytesValue))
+            || !byTag.TryGetValue(5, out var vatTotalBytes))
         {
             return false;
         }
@@ -258,7 +258,7 @@ public static class ZatcaTlvAndTaxRules
             System.Text.Encoding.UTF8.GetString(vatBytes),
             System.Text.Encoding.UTF8.GetString(tsBytes),
             System.Text.Encoding.UTF8.GetString(totalBytes),
-            System.Text.Encoding.UTF8.GetString(vatBytesValue),
+            System.Text.Encoding.UTF8.GetString(vatTotalBytes),
             xmlHash is not null ? System.Text.Encoding.UTF8.GetString(xmlHash) : null,
             ecdsa is not null ? System.Text.Encoding.UTF8.GetString(ecdsa) : null,
             pubKey,

@@ -131,9 +131,9 @@ public static class DesktopPosBridgeEvaluator
             }
         }
 
-        var cartDisc = ReadStr(input, "cartDiscountKindCode") ?? "NONE";
+        var cartDiscKind = ReadStr(input, "cartDiscountKindCode") ?? "NONE";
         var cartDiscInput = ReadDecimal(input, "cartDiscountInputValue") ?? 0m;
-        var cartDiscMinor = ComputeDiscountMinor(preCartSum, cartDisc, cartDiscInput);
+        var cartDiscMinor = ComputeDiscountMinor(preCartSum, cartDiscKind, cartDiscInput);
 
         // The cart discount is apportioned by each line's after-line-discount amount. Slot order
         // matches lineRows, so proratedCartDiscounts[idx] belongs to lineRows[idx].
@@ -304,7 +304,7 @@ public static class DesktopPosBridgeEvaluator
             minorUnitScale = scale,
             subLineMinor = subLine,
             lineDiscountsMinor = lineDiscSum,
-            cartDiscountKindCode = cartDisc,
+            cartDiscountKindCode = cartDiscKind,
             cartDiscountInputValue = cartDiscInput,
             cartDiscountMinor = cartDiscMinor,
             subTotalAfterDiscountsMinor = subTotalAfter,
@@ -518,27 +518,27 @@ public static class DesktopPosBridgeEvaluator
         // The top-level supervisorPin wins. Under input, overrideApprovalTicket is accepted as the
         // PIN when supervisorPin is absent.
         var supervisorPin = ReadStr(payload, "supervisorPin") ??
-                            (payload.TryGetProperty("input", out var i0)
-                                ? ReadStr(i0, "supervisorPin", "overrideApprovalTicket")
+                            (payload.TryGetProperty("input", out var pinInput)
+                                ? ReadStr(pinInput, "supervisorPin", "overrideApprovalTicket")
                                 : null);
         var supervisorUsernameInput = ReadStr(payload, "supervisorUsername") ??
-                                       (payload.TryGetProperty("input", out var i1)
-                                           ? ReadStr(i1, "supervisorUsername")
+                                       (payload.TryGetProperty("input", out var usernameInput)
+                                           ? ReadStr(usernameInput, "supervisorUsername")
                                            : null);
 
-        Guid? verifiedApproverUserId = null;
-        var verifiedApproverRaw = ReadStr(payload, "overrideApproverUserId") ??
-                                   (payload.TryGetProperty("input", out var i2)
-                                       ? ReadStr(i2, "overrideApproverUserId")
+        Guid? requestedApproverUserId = null;
+        var requestedApproverRaw = ReadStr(payload, "overrideApproverUserId") ??
+                                   (payload.TryGetProperty("input", out var approverInput)
+                                       ? ReadStr(approverInput, "overrideApproverUserId")
                                        : null);
-        if (Guid.TryParse(verifiedApproverRaw, out var parsedApproverUserId))
+        if (Guid.TryParse(requestedApproverRaw, out var parsedApproverUserId))
         {
-            verifiedApproverUserId = parsedApproverUserId;
+            requestedApproverUserId = parsedApproverUserId;
         }
 
         // A PIN plus either a username or an approver id is required. The username takes
         // precedence for the worker lookup.
-        if (string.IsNullOrWhiteSpace(supervisorPin) || (string.IsNullOrWhiteSpace(supervisorUsernameInput) && !verifiedApproverUserId.HasValue))
+        if (string.IsNullOrWhiteSpace(supervisorPin) || (string.IsNullOrWhiteSpace(supervisorUsernameInput) && !requestedApproverUserId.HasValue))
         {
             return (false, "سعر البيع يقل عن الحد الأدنى المسموح به للصنف. يتطلب موافقة مشرف الفرع بإدخال رمز PIN الخاص به.", null);
         }
@@ -551,7 +551,7 @@ public static class DesktopPosBridgeEvaluator
         var worker = !string.IsNullOrWhiteSpace(supervisorUsernameInput)
             ? await stationStore.FindWorkerByUsernameAsync(supervisorUsernameInput, ct).ConfigureAwait(false)
             : (await stationStore.ListAuthorizedWorkersAsync(ct).ConfigureAwait(false))
-                .FirstOrDefault(w => verifiedApproverUserId.HasValue && w.UserId == verifiedApproverUserId.Value);
+                .FirstOrDefault(w => requestedApproverUserId.HasValue && w.UserId == requestedApproverUserId.Value);
         if (worker is null)
         {
             return (false, "المشرف المحدد غير مصرح له في هذه المحطة.", null);

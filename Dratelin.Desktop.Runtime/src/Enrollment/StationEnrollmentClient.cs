@@ -153,10 +153,10 @@ public sealed class StationEnrollmentClient : IDisposable
         // The fingerprint is whatever the handler's callback last recorded. It is shared across
         // requests, so it reflects the most recent handshake on this client, not necessarily this
         // response.
-        string? deducedFingerprint = _lastObservedCertFingerprint;
+        string? observedFingerprint = _lastObservedCertFingerprint;
 
         // Without an observed fingerprint, only an injected HttpClient is allowed through.
-        if (string.IsNullOrWhiteSpace(deducedFingerprint))
+        if (string.IsNullOrWhiteSpace(observedFingerprint))
         {
             if (!_allowUncheckedInjectedHttpClient)
             {
@@ -165,7 +165,7 @@ public sealed class StationEnrollmentClient : IDisposable
             }
         }
 
-        return new StationEnrollmentTestResult(true, serverTimeUtc, deducedFingerprint, null);
+        return new StationEnrollmentTestResult(true, serverTimeUtc, observedFingerprint, null);
     }
 
     /// <summary>

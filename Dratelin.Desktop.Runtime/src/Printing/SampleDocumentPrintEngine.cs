@@ -343,7 +343,7 @@ public sealed class SampleDocumentPrintEngine
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        (string effectiveProfile, string resolvedProfile, bool warningRaised, string? warningAr) =
+        (string requestedProfile, string resolvedProfile, bool warningRaised, string? warningAr) =
             ResolveEffectiveProfile(request.RequestedProfile, request.AvailableProfiles);
 
         // Both the upper-snake and the Pascal-case spelling of the sync state are accepted,
@@ -434,7 +434,7 @@ public sealed class SampleDocumentPrintEngine
             : null;
 
         DesktopQualifiedSnapshotPrintResultContract contract = new(
-            RequestedProfile: effectiveProfile,
+            RequestedProfile: requestedProfile,
             EffectiveProfile: resolvedProfile,
             FallbackApplied: warningRaised,
             FallbackReasonAr: warningAr,

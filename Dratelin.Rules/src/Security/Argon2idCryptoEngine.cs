@@ -192,18 +192,18 @@ public static partial class Argon2idCryptoEngine
     private static void InitializeFirstTwoBlocksPerLane(ReadOnlySpan<byte> h0, int parallelism, int laneBlocks, ulong[] memory)
     {
         // 64 bytes of H0 followed by a 4-byte block index and a 4-byte lane index.
-        Span<byte> saveBuffer = stackalloc byte[72];
+        Span<byte> seedInput = stackalloc byte[72];
         Span<byte> initialBlockBytes = stackalloc byte[BlockByteCount];
 
-        h0.CopyTo(saveBuffer.Slice(0, 64));
+        h0.CopyTo(seedInput.Slice(0, 64));
 
         for (var lane = 0; lane < parallelism; lane++)
         {
             for (uint block = 0; block < 2; block++)
             {
-                BinaryPrimitives.WriteUInt32LittleEndian(saveBuffer.Slice(64, 4), block);
-                BinaryPrimitives.WriteUInt32LittleEndian(saveBuffer.Slice(68, 4), (uint)lane);
-                Blake2bHasher.ComputeVariableLengthHash(saveBuffer, initialBlockBytes);
+                BinaryPrimitives.WriteUInt32LittleEndian(seedInput.Slice(64, 4), block);
+                BinaryPrimitives.WriteUInt32LittleEndian(seedInput.Slice(68, 4), (uint)lane);
+                Blake2bHasher.ComputeVariableLengthHash(seedInput, initialBlockBytes);
 
                 // Lane l occupies blocks l*laneBlocks through l*laneBlocks+laneBlocks-1, and each
                 // block is 128 ulongs.
@@ -214,7 +214,7 @@ public static partial class Argon2idCryptoEngine
                 }
             }
         }
-        CryptographicOperations.ZeroMemory(saveBuffer);
+        CryptographicOperations.ZeroMemory(seedInput);
         CryptographicOperations.ZeroMemory(initialBlockBytes);
     }
 
@@ -224,22 +224,22 @@ public static partial class Argon2idCryptoEngine
         // segments read them from the previous block.
         var isDataIndependent = pass == 0 && slice < 2;
         
-        Span<ulong> addressingInputBlock = stackalloc ulong[BlockUlongCount];
         Span<ulong> zeroBlock = stackalloc ulong[BlockUlongCount];
+        Span<ulong> addressInputBlock = stackalloc ulong[BlockUlongCount];
         Span<ulong> intermediateAddressingBlock = stackalloc ulong[BlockUlongCount];
         Span<ulong> pseudoRandomBlock = stackalloc ulong[BlockUlongCount];
 
-        addressingInputBlock.Clear();
         zeroBlock.Clear();
+        addressInputBlock.Clear();
 
         if (isDataIndependent)
         {
-            zeroBlock[0] = (ulong)pass;
-            zeroBlock[1] = (ulong)lane;
-            zeroBlock[2] = (ulong)slice;
-            zeroBlock[3] = (ulong)totalBlocks;
-            zeroBlock[4] = (ulong)iterations;
-            zeroBlock[5] = Argon2idType;
+            addressInputBlock[0] = (ulong)pass;
+            addressInputBlock[1] = (ulong)lane;
+            addressInputBlock[2] = (ulong)slice;
+            addressInputBlock[3] = (ulong)totalBlocks;
+            addressInputBlock[4] = (ulong)iterations;
+            addressInputBlock[5] = Argon2idType;
         }
 
         // The first two blocks of each lane are already seeded, so the first segment of pass 0
@@ -261,9 +261,9 @@ public static partial class Argon2idCryptoEngine
                 if (counterBlock != inputBlocksCounter)
                 {
                     inputBlocksCounter = counterBlock;
-                    zeroBlock[6] = inputBlocksCounter;
-                    CompressBlock(addressingInputBlock, zeroBlock, intermediateAddressingBlock, false);
-                    CompressBlock(addressingInputBlock, intermediateAddressingBlock, pseudoRandomBlock, false);
+                    addressInputBlock[6] = inputBlocksCounter;
+                    CompressBlock(zeroBlock, addressInputBlock, intermediateAddressingBlock, false);
+                    CompressBlock(zeroBlock, intermediateAddressingBlock, pseudoRandomBlock, false);
                 }
                 pseudoRandom = pseudoRandomBlock[index % BlockUlongCount];
             }
@@ -273,8 +273,8 @@ public static partial class Argon2idCryptoEngine
                 pseudoRandom = memory[pseudoRandomOffset];
             }
 
-            var integerPart = (uint)pseudoRandom;
-            var fractionPart = (uint)(pseudoRandom >> 32);
+            var indexBits = (uint)pseudoRandom;
+            var laneBits = (uint)(pseudoRandom >> 32);
             int chosenLane;
             // In the first segment of pass 0 other lanes have nothing written yet, so the
             // reference stays in the own lane.
@@ -284,7 +284,7 @@ public static partial class Argon2idCryptoEngine
             }
             else
             {
-                chosenLane = (int)(fractionPart % (uint)parallelism);
+                chosenLane = (int)(laneBits % (uint)parallelism);
             }
 
             int referenceAreaSize;
@@ -313,7 +313,7 @@ public static partial class Argon2idCryptoEngine
                 }
             }
 
-            ulong x = integerPart;
+            ulong x = indexBits;
             // Squaring and shifting skews the choice toward recently written blocks; x counts back
             // from the end of the reference area.
             x = (x * x) >> 32;
@@ -323,13 +323,13 @@ public static partial class Argon2idCryptoEngine
             var lanePos = ((pass == 0) ? 0 : (slice + 1) % SyncPoints * segmentLength) + (int)x;
             var absoluteLanePos = lanePos % laneBlocks;
 
-            var currentBlockX = memory.AsSpan((lane * laneBlocks + prevOffset) * BlockUlongCount, BlockUlongCount);
-            var currentBlockY = memory.AsSpan((chosenLane * laneBlocks + absoluteLanePos) * BlockUlongCount, BlockUlongCount);
+            var previousBlock = memory.AsSpan((lane * laneBlocks + prevOffset) * BlockUlongCount, BlockUlongCount);
+            var referenceBlock = memory.AsSpan((chosenLane * laneBlocks + absoluteLanePos) * BlockUlongCount, BlockUlongCount);
             var destinationBlock = memory.AsSpan((lane * laneBlocks + currentOffset) * BlockUlongCount, BlockUlongCount);
 
             // From pass 1 on, the new block is XORed into the old contents instead of replacing
             // them.
-            CompressBlock(currentBlockX, currentBlockY, destinationBlock, pass > 0);
+            CompressBlock(previousBlock, referenceBlock, destinationBlock, pass > 0);
 
             prevOffset = currentOffset;
             currentOffset++;
@@ -343,31 +343,31 @@ public static partial class Argon2idCryptoEngine
     private static void CompressBlock(ReadOnlySpan<ulong> x, ReadOnlySpan<ulong> y, Span<ulong> destination, bool xorDestination)
     {
         Span<ulong> combined = stackalloc ulong[BlockUlongCount];
-        Span<ulong> tmpBlock = stackalloc ulong[BlockUlongCount];
+        Span<ulong> permutedBlock = stackalloc ulong[BlockUlongCount];
 
         for (var i = 0; i < BlockUlongCount; i++)
         {
             var val = x[i] ^ y[i];
             combined[i] = val;
-            tmpBlock[i] = val;
+            permutedBlock[i] = val;
         }
 
         for (var i = 0; i < 8; i++)
         {
             var offset = i * 16;
-            Permute16(ref tmpBlock[offset], ref tmpBlock[offset + 1], ref tmpBlock[offset + 2], ref tmpBlock[offset + 3],
-                      ref tmpBlock[offset + 4], ref tmpBlock[offset + 5], ref tmpBlock[offset + 6], ref tmpBlock[offset + 7],
-                      ref tmpBlock[offset + 8], ref tmpBlock[offset + 9], ref tmpBlock[offset + 10], ref tmpBlock[offset + 11],
-                      ref tmpBlock[offset + 12], ref tmpBlock[offset + 13], ref tmpBlock[offset + 14], ref tmpBlock[offset + 15]);
+            Permute16(ref permutedBlock[offset], ref permutedBlock[offset + 1], ref permutedBlock[offset + 2], ref permutedBlock[offset + 3],
+                      ref permutedBlock[offset + 4], ref permutedBlock[offset + 5], ref permutedBlock[offset + 6], ref permutedBlock[offset + 7],
+                      ref permutedBlock[offset + 8], ref permutedBlock[offset + 9], ref permutedBlock[offset + 10], ref permutedBlock[offset + 11],
+                      ref permutedBlock[offset + 12], ref permutedBlock[offset + 13], ref permutedBlock[offset + 14], ref permutedBlock[offset + 15]);
         }
 
         for (var i = 0; i < 8; i++)
         {
             var offset = i * 2;
-            Permute16(ref tmpBlock[offset], ref tmpBlock[offset + 1], ref tmpBlock[offset + 16], ref tmpBlock[offset + 17],
-                      ref tmpBlock[offset + 32], ref tmpBlock[offset + 33], ref tmpBlock[offset + 48], ref tmpBlock[offset + 49],
-                      ref tmpBlock[offset + 64], ref tmpBlock[offset + 65], ref tmpBlock[offset + 80], ref tmpBlock[offset + 81],
-                      ref tmpBlock[offset + 96], ref tmpBlock[offset + 97], ref tmpBlock[offset + 112], ref tmpBlock[offset + 113]);
+            Permute16(ref permutedBlock[offset], ref permutedBlock[offset + 1], ref permutedBlock[offset + 16], ref permutedBlock[offset + 17],
+                      ref permutedBlock[offset + 32], ref permutedBlock[offset + 33], ref permutedBlock[offset + 48], ref permutedBlock[offset + 49],
+                      ref permutedBlock[offset + 64], ref permutedBlock[offset + 65], ref permutedBlock[offset + 80], ref permutedBlock[offset + 81],
+                      ref permutedBlock[offset + 96], ref permutedBlock[offset + 97], ref permutedBlock[offset + 112], ref permutedBlock[offset + 113]);
         }
 
         if (xorDestination)
@@ -376,14 +376,14 @@ public static partial class Argon2idCryptoEngine
             {
                 // The output is the permuted block XOR the unpermuted X^Y, and optionally XOR the
                 // previous destination.
-                destination[i] ^= (tmpBlock[i] ^ combined[i]);
+                destination[i] ^= (permutedBlock[i] ^ combined[i]);
             }
         }
         else
         {
             for (var i = 0; i < BlockUlongCount; i++)
             {
-                destination[i] = tmpBlock[i] ^ combined[i];
+                destination[i] = permutedBlock[i] ^ combined[i];
             }
         }
     }
