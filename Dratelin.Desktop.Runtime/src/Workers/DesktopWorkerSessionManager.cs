@@ -237,12 +237,13 @@ public sealed class DesktopWorkerSessionManager
                 Permissions: worker.Permissions);
         }
 
-        // Loaded outside the lock because it is awaited. Until it completes, ActiveDraftJson is
-        // null for the new worker.
         if (pendingDraftSave != null)
         {
             await pendingDraftSave.ConfigureAwait(false);
         }
+
+        // Loaded outside the lock because it is awaited. Until it completes, ActiveDraftJson is
+        // null for the new worker.
         if (_stationStore != null)
         {
             targetDraft = await _stationStore.LoadDraftAsync(
