@@ -37,9 +37,14 @@ public static class DocumentVerificationCodeRules
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(documentNumber);
 
-        // An empty override falls back to the built-in domain key, so callers passing default get
-        // codes under that key.
-        ReadOnlySpan<byte> effectiveHmacKey = hmacKeyOverride.IsEmpty ? DefaultDomainHmacKey : hmacKeyOverride;
+        // The built-in domain key stands in source, so anyone could sign under it: a caller must
+        // pass its own key (DeriveHmacKey), or the legacy key explicitly to check codes under it.
+        if (hmacKeyOverride.IsEmpty)
+        {
+            throw new ArgumentException("A verification signing key is required.", nameof(hmacKeyOverride));
+        }
+
+        ReadOnlySpan<byte> effectiveHmacKey = hmacKeyOverride;
 
         // The payload field order, the "D" Guid format, the trimmed document number and the
         // invariant integer amount all feed the code; changing any of them changes every code

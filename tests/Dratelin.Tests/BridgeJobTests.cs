@@ -357,6 +357,12 @@ public sealed class BridgeJobTests
             await station.AskAsync("printer.saveMapping", new { receiptPrinterName = "Missing-Printer" });
             Assert.False((await station.AskAsync("printer.kickDrawer")).GetProperty("success").GetBoolean());
             Assert.Equal(5, Directory.GetFiles(spool).Length);
+
+            // A first print that fails is retried as the original, not as a reprint.
+            Assert.False((await station.AskAsync("printer.printDocument", new { documentNumber = "INV-0043" })).GetProperty("success").GetBoolean());
+            await station.AskAsync("printer.saveMapping", new { receiptPrinterName = "Receipt-80" });
+            var retried = await station.AskAsync("printer.printDocument", new { documentNumber = "INV-0043" });
+            Assert.Equal((true, false, 0), (retried.GetProperty("success").GetBoolean(), retried.GetProperty("permitted").GetBoolean(), retried.GetProperty("reprintCount").GetInt32()));
         }
         finally
         {

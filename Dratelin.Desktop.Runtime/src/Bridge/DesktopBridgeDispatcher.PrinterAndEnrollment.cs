@@ -325,6 +325,21 @@ public sealed partial class DesktopBridgeDispatcher
                 var outcome = _printerSpooler.SendRawBytes(printerName, escBytes, documentKindAr + " - " + documentNumber, "RAW");
                 if (!outcome.Succeeded)
                 {
+                    // Nothing was printed, so the count raised above is given back for the retry.
+                    if (_stationStore is not null)
+                    {
+                        await _stationStore.UndoReprintCountAsync(documentNumber, reprintCount, ct).ConfigureAwait(false);
+                    }
+
+                    if (reprintCount > 0)
+                    {
+                        _documentReprintCounts[documentNumber] = reprintCount - 1;
+                    }
+                    else
+                    {
+                        _documentReprintCounts.Remove(documentNumber);
+                    }
+
                     return new { success = false, status = "warning", printed = false, reprintCount, permitted = isReprint, message = "تعذر الاتصال بطابعة الإيصالات، تم حفظ المستند بأمان — يمكنك إعادة المحاولة أو اختيار طابعة بديلة." };
                 }
 

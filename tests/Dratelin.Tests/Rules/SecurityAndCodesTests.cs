@@ -35,6 +35,18 @@ public sealed class SecurityAndCodesTests
         Assert.False(LeaseAndQuotaRules.VerifyLeaseSignature(payload, signature, stranger.ExportSubjectPublicKeyInfoPem()));
     }
 
+    [Fact]
+    public void VerificationCodeNeedsTheCallersKeyAndTheLegacyKeyStillGivesItsCodes()
+    {
+        var (snapshotId, tenantId) = (Guid.Parse("11111111-2222-3333-4444-555555555555"), Guid.Parse("66666666-7777-8888-9999-aaaaaaaaaaaa"));
+
+        Assert.Throws<ArgumentException>(() => DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550));
+        Assert.Equal("0VGATB45WGXWG7VF", DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.GetLegacyDefaultDomainHmacKey()));
+        Assert.NotEqual(
+            DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.DeriveHmacKey("tenant secret")),
+            DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.DeriveHmacKey("another secret")));
+    }
+
     [Theory]
     [InlineData("public", true)]
     [InlineData("pkcs8-private", false)]
