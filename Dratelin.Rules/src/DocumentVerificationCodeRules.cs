@@ -44,8 +44,6 @@ public static class DocumentVerificationCodeRules
             throw new ArgumentException("A verification signing key is required.", nameof(hmacKeyOverride));
         }
 
-        ReadOnlySpan<byte> effectiveHmacKey = hmacKeyOverride;
-
         // The payload field order, the "D" Guid format, the trimmed document number and the
         // invariant integer amount all feed the code; changing any of them changes every code
         // already printed.
@@ -53,7 +51,7 @@ public static class DocumentVerificationCodeRules
         byte[] payloadBytes = System.Text.Encoding.UTF8.GetBytes(canonicalPayload);
 
         Span<byte> hashBytes = stackalloc byte[32];
-        HMACSHA256.HashData(effectiveHmacKey, payloadBytes, hashBytes);
+        HMACSHA256.HashData(hmacKeyOverride, payloadBytes, hashBytes);
 
         Span<char> buffer = stackalloc char[CanonicalCodeLength];
         int bufferedBitCount = 0;

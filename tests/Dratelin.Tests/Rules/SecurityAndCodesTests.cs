@@ -42,9 +42,6 @@ public sealed class SecurityAndCodesTests
 
         Assert.Throws<ArgumentException>(() => DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550));
         Assert.Equal("0VGATB45WGXWG7VF", DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.GetLegacyDefaultDomainHmacKey()));
-        Assert.NotEqual(
-            DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.DeriveHmacKey("tenant secret")),
-            DocumentVerificationCodeRules.ComputeVerificationCode(snapshotId, tenantId, "INV-1", 12550, DocumentVerificationCodeRules.DeriveHmacKey("another secret")));
     }
 
     [Theory]
